@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Data.OracleClient;
 using System.Data.DLinq.Provider;
 using System.Data.DLinq;
