@@ -59,10 +59,10 @@ namespace Lorsafen.Data.Linq.OracleClient
                      && !(_context.LocalTransactionsOnly && new LocalTxShim(this).TryEnlistSinglePhase()))
                         _connection.EnlistTransaction(_sysTransaction);
 
-                    // When the ambient transaction ends, the manager forgets it and releases
-                    // itself so an auto-opened connection can close; the empty try with a finally
-                    // keeps this cleanup from being cut short by a thread abort.
-                    sysTransaction.TransactionCompleted += delegate
+                    // When the ambient transaction ends, the manager forgets it, releases itself so an
+                    // auto-opened connection can close, and raises the context's TransactionCompleted;
+                    // the empty try with a finally keeps the cleanup from being cut short by a thread abort.
+                    sysTransaction.TransactionCompleted += delegate(object sender, TransactionEventArgs e)
                     {
                         try{}
                         finally
@@ -70,6 +70,7 @@ namespace Lorsafen.Data.Linq.OracleClient
                             _sysTransaction = null;
                             ReleaseConnection(this);
                         }
+                        _context.RaiseTransactionCompleted(e);
                     };
                 }
             }

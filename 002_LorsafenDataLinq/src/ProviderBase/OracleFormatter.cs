@@ -784,10 +784,10 @@ namespace Lorsafen.Data.Linq.ProviderBase {
 						return uo;
 					}
 					case SqlNodeType.Convert: {
-						this._builder.Append("CONVERT(");
-						this._builder.Append(uo.SqlType.ToQueryString(QueryFormatOptions.EmitSize));
-						this._builder.Append(",");
+						this._builder.Append("CAST(");
 						this.Visit(uo.Operand);
+						this._builder.Append(" AS ");
+						this._builder.Append(uo.SqlType.ToQueryString(QueryFormatOptions.EmitSize));
 						this._builder.Append(")");
 						return uo;
 					}

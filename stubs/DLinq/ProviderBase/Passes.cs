@@ -1,50 +1,10 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. The passes of OracleContext.BuildQuery; the plain ones
-// return their input.
+// provider's calls in 002_LorsafenDataLinq/src. The plain passes of OracleContext.BuildQuery: they return
+// their input (SqlBinder.cs and SqlResolver.cs hold the passes that work).
 using System;
 using System.Expressions;
 
 namespace System.Data.DLinq.ProviderBase {
-    /// <summary>Binds alias references and member access to the columns they name.</summary>
-    internal class SqlBinder {
-        private readonly Translator _translator;
-        private readonly TypeSystemProvider _typeProvider;
-
-        internal SqlBinder(Translator translator, TypeSystemProvider typeProvider) {
-            _translator = translator;
-            _typeProvider = typeProvider;
-        }
-
-        internal bool OptimizeLinkExpansions { get; set; }
-        internal bool SimplifyCaseStatements { get; set; }
-
-        /// <summary>Returns a SqlSelect when given one.</summary>
-        internal SqlNode Bind(SqlNode node) {
-            return node;
-        }
-    }
-
-    /// <summary>Makes column references valid across nested selects.</summary>
-    internal class SqlResolver {
-        internal SqlNode Resolve(SqlNode node) {
-            return node;
-        }
-    }
-
-    /// <summary>Sets SqlColumn.Alias to the alias each column is reached through.</summary>
-    internal class SqlAliaser {
-        internal SqlNode AssociateColumnsWithAliases(SqlNode node) {
-            return node;
-        }
-    }
-
-    /// <summary>Names aliases and columns.</summary>
-    internal class SqlNamer {
-        internal SqlNode AssignNames(SqlNode node) {
-            return node;
-        }
-    }
-
     internal class SqlRetyper {
         private readonly TypeSystemProvider _typeProvider;
 

@@ -17,7 +17,11 @@ namespace System.Data.DLinq.Eval {
 }
 
 namespace System.Data.DLinq.ProviderBase {
-    /// <summary>Turns a client-side expression (a SqlClientParameter, the arguments of Take, Skip, StartsWith …) into an evaluator.</summary>
+    /// <summary>
+    /// Turns a client-side expression (a SqlClientParameter, the arguments of Take, Skip, StartsWith …) into an
+    /// evaluator: a Value (or ClientExpression) unary gives that of its operand, a client parameter or a
+    /// literal its value.
+    /// </summary>
     internal class SqlEval {
         private readonly EvalFactory _factory;
 
@@ -26,7 +30,25 @@ namespace System.Data.DLinq.ProviderBase {
         }
 
         internal Evaluator Visit(SqlExpression expr) {
-            throw new NotImplementedException("SqlEval.Visit");
+            SqlUnary u = expr as SqlUnary;
+            if (u != null && (u.NodeType == SqlNodeType.Value || u.NodeType == SqlNodeType.ClientExpression)) return Visit(u.Operand);
+            SqlClientParameter p = expr as SqlClientParameter;
+            if (p != null) return new Constant(p.Value);
+            SqlLiteral l = expr as SqlLiteral;
+            if (l != null) return new Constant(l.Value);
+            throw new NotSupportedException("Not a value the client can compute: " + (expr != null ? expr.NodeType.ToString() : "null"));
+        }
+
+        private class Constant : Evaluator {
+            private readonly object _value;
+
+            internal Constant(object value) {
+                _value = value;
+            }
+
+            internal override object Eval() {
+                return _value;
+            }
         }
     }
 

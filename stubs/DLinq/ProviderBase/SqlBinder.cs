@@ -1,0 +1,125 @@
+// Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
+// provider's calls in 002_LorsafenDataLinq/src. Binds alias references and member access to columns.
+using System;
+using System.Data.DLinq.Provider;
+using System.Reflection;
+
+namespace System.Data.DLinq.ProviderBase {
+    /// <summary>
+    /// Binds the converter's tree to columns. An alias reference used as a value becomes what the alias
+    /// names: the default projection of a table (member access on the table's alias bound to its
+    /// columns), or a copy of a select's selection. Member access on a projection takes the member's
+    /// expression. A select that only projects (or limits) the rows of its one source is merged into it.
+    /// </summary>
+    internal class SqlBinder {
+        private readonly Translator _translator;
+        private readonly TypeSystemProvider _typeProvider;
+
+        internal SqlBinder(Translator translator, TypeSystemProvider typeProvider) {
+            _translator = translator;
+            _typeProvider = typeProvider;
+        }
+
+        internal bool OptimizeLinkExpansions { get; set; }
+        internal bool SimplifyCaseStatements { get; set; }
+
+        /// <summary>Returns a SqlSelect when given one.</summary>
+        internal SqlNode Bind(SqlNode node) {
+            return new Visitor(_translator).Visit(node);
+        }
+
+        private class Visitor : SqlVisitor {
+            private readonly Translator _translator;
+
+            internal Visitor(Translator translator) {
+                _translator = translator;
+            }
+
+            /// <summary>SELECT [table alias ref] FROM [table] with no clause: the alias can name the table itself.</summary>
+            internal override SqlAlias VisitAlias(SqlAlias alias) {
+                SqlSelect s = alias.Node as SqlSelect;
+                SqlAlias inner = s != null ? s.From as SqlAlias : null;
+                SqlAliasRef aref = s != null ? s.Selection as SqlAliasRef : null;
+                if (inner != null && inner.Node is SqlTable && aref != null && aref.Alias == inner && s.Where == null && s.GroupBy.Count == 0
+                    && s.Having == null && s.OrderBy.Count == 0 && s.Top == null && !s.IsDistinct && s.Row.Columns.Count == 0) {
+                    alias.Node = inner.Node;
+                }
+                return base.VisitAlias(alias);
+            }
+
+            /// <summary>
+            /// SELECT [DISTINCT] x FROM (T) A with no clause but Top is merged into T, which takes x, the Top and
+            /// DISTINCT, when T has no Top (and no ORDER BY under a DISTINCT), and x only passes A's rows on or T
+            /// has no clause that x would change the meaning of (DISTINCT, GROUP BY, HAVING, ORDER BY).
+            /// </summary>
+            internal override SqlSelect VisitSelect(SqlSelect select) {
+                select.From = (SqlSource)Visit(select.From);
+                SqlAlias a = select.From as SqlAlias;
+                SqlSelect inner = a != null ? a.Node as SqlSelect : null;
+                SqlAliasRef aref = select.Selection as SqlAliasRef;
+                bool passOn = aref != null && aref.Alias == a;
+                if (inner != null && inner.Top == null && select.Where == null && select.GroupBy.Count == 0 && select.Having == null
+                    && select.OrderBy.Count == 0 && select.Row.Columns.Count == 0 && (!select.IsDistinct || inner.OrderBy.Count == 0)
+                    && (passOn || (!inner.IsDistinct && inner.GroupBy.Count == 0 && inner.Having == null && inner.OrderBy.Count == 0 && inner.Row.Columns.Count == 0))) {
+                    inner.Selection = VisitExpression(select.Selection);
+                    inner.Top = select.Top;
+                    inner.IsDistinct |= select.IsDistinct;
+                    return inner;
+                }
+                select.Where = VisitExpression(select.Where);
+                for (int i = 0; i < select.GroupBy.Count; i++) {
+                    select.GroupBy[i] = VisitExpression(select.GroupBy[i]);
+                }
+                select.Having = VisitExpression(select.Having);
+                foreach (SqlOrderExpression o in select.OrderBy) {
+                    o.Expression = VisitExpression(o.Expression);
+                }
+                select.Top = VisitExpression(select.Top);
+                select.Row = VisitRow(select.Row);
+                select.Selection = VisitExpression(select.Selection);
+                return select;
+            }
+
+            internal override SqlExpression VisitAliasRef(SqlAliasRef aref) {
+                SqlNode node = aref.Alias.Node;
+                SqlTable table = node as SqlTable;
+                if (table != null) {
+                    return VisitExpression(_translator.BuildDefaultProjection(aref, table.RowType, table.RowType.GetPersistentDataMembers(), false, aref.SourceExpression));
+                }
+                SqlUnion union = node as SqlUnion;
+                SqlSelect select = (union != null ? union.Left : node) as SqlSelect;
+                if (select != null && select.Selection != null) {
+                    return (SqlExpression)new SqlDuplicator().Duplicate(select.Selection);
+                }
+                return aref;
+            }
+
+            /// <summary>The alias ref a member is read from is not expanded: the member names one column of it.</summary>
+            internal override SqlNode VisitMember(SqlMember m) {
+                SqlExpression e = m.Expression as SqlAliasRef;
+                if (e == null) return Access(m, VisitExpression(m.Expression));
+                SqlTable table = ((SqlAliasRef)e).Alias.Node as SqlTable;
+                if (table == null) return Access(m, VisitAliasRef((SqlAliasRef)e));
+                MetaDataMember dm = table.RowType.GetDataMember(m.Member);
+                SqlColumn column = dm != null ? table.Find(dm.MappedName) : null;
+                return column != null ? new SqlColumnRef(column) : (SqlNode)m;
+            }
+
+            /// <summary>m.Member read from e: a member assignment or same-named constructor argument of a SqlNew, else m over e.</summary>
+            private static SqlExpression Access(SqlMember m, SqlExpression e) {
+                SqlNew sn = e as SqlNew;
+                if (sn != null) {
+                    foreach (SqlMemberAssign ma in sn.Members) {
+                        if (MetaType.SameMember(ma.Member, m.Member)) return ma.Expression;
+                    }
+                    ParameterInfo[] ps = sn.Constructor != null ? sn.Constructor.GetParameters() : new ParameterInfo[0];
+                    for (int i = 0; i < ps.Length && i < sn.Args.Count; i++) {
+                        if (string.Equals(ps[i].Name, m.Member.Name, StringComparison.OrdinalIgnoreCase)) return sn.Args[i];
+                    }
+                }
+                m.Expression = e;
+                return m;
+            }
+        }
+    }
+}
