@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Data.DLinq;
 using System.IO;
+using System.Reflection;
 using Lorsafen.Data.Linq.OracleClient;
 
 namespace Tests
@@ -44,6 +46,27 @@ namespace Tests
         }
 
         public OracleContext Oracle { get { return (OracleContext)Provider; } }
+
+        // Stored procedures: ORDER_TOTAL and CUSTOMER_AND_ORDERS are inserted by the tests that call them.
+        [StoredProcedure(Name = "ORDER_TOTAL")]
+        public int OrderTotal([Parameter(Name = "P_CUSTOMER_ID")] decimal customerId, [Parameter(Name = "P_TOTAL")] ref decimal total)
+        {
+            StoredProcedureResult r = ExecuteStoredProcedure((MethodInfo)MethodBase.GetCurrentMethod(), customerId, total);
+            total = (decimal)r.GetParameterValue(2);   // the provider's parameters: RETURN_VALUE, P_CUSTOMER_ID, P_TOTAL
+            return r.ReturnValue.Value;
+        }
+
+        [StoredProcedure(Name = "GET_ORDERS")]
+        public IEnumerable<Order> GetOrders([Parameter(Name = "P_CUSTOMER_ID")] decimal customerId)
+        {
+            return (IEnumerable<Order>)ExecuteStoredProcedure((MethodInfo)MethodBase.GetCurrentMethod(), customerId);
+        }
+
+        [StoredProcedure(Name = "CUSTOMER_AND_ORDERS"), ResultType(typeof(Customer)), ResultType(typeof(Order))]
+        public StoredProcedureMultipleResult CustomerAndOrders([Parameter(Name = "P_CUSTOMER_ID")] decimal customerId)
+        {
+            return (StoredProcedureMultipleResult)ExecuteStoredProcedure((MethodInfo)MethodBase.GetCurrentMethod(), customerId);
+        }
 
         // A new stand-in database file: the stand-in gives it the sample schema on first open.
         public static string NewDatabase()

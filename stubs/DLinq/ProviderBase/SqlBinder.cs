@@ -9,7 +9,9 @@ namespace System.Data.DLinq.ProviderBase {
     /// Binds the converter's tree to columns. An alias reference used as a value becomes what the alias
     /// names: the default projection of a table (member access on the table's alias bound to its
     /// columns), or a copy of a select's selection. Member access on a projection takes the member's
-    /// expression. A select that only projects (or limits) the rows of its one source is merged into it.
+    /// expression. A select that only projects (or limits) the rows of its one source is merged into it;
+    /// in the select of an update or delete, one that only filters them too, so the statement names its table.
+    /// Entity equality compares the identity members.
     /// </summary>
     internal class SqlBinder {
         private readonly Translator _translator;
@@ -25,14 +27,40 @@ namespace System.Data.DLinq.ProviderBase {
 
         /// <summary>Returns a SqlSelect when given one.</summary>
         internal SqlNode Bind(SqlNode node) {
-            return new Visitor(_translator).Visit(node);
+            return new Visitor(_translator, new SqlFactory(_typeProvider)).Visit(node);
         }
 
         private class Visitor : SqlVisitor {
             private readonly Translator _translator;
+            private readonly SqlFactory _sql;
+            private bool _lift; // in the select chain of an update or delete: a Where merges into the select below
 
-            internal Visitor(Translator translator) {
+            internal Visitor(Translator translator, SqlFactory sql) {
                 _translator = translator;
+                _sql = sql;
+            }
+
+            internal override SqlStatement VisitUpdate(SqlUpdate update) {
+                _lift = true;
+                return base.VisitUpdate(update);
+            }
+
+            internal override SqlStatement VisitDelete(SqlDelete delete) {
+                _lift = true;
+                return base.VisitDelete(delete);
+            }
+
+            /// <summary>a = b of two entities: AND of a.Id = b.Id over the identity members (a &lt;&gt; b: OR of &lt;&gt;).</summary>
+            internal override SqlExpression VisitBinaryOperator(SqlBinary bo) {
+                base.VisitBinaryOperator(bo);
+                SqlNew l = bo.Left as SqlNew, r = bo.Right as SqlNew;
+                if ((bo.NodeType != SqlNodeType.EQ && bo.NodeType != SqlNodeType.NE) || l == null || r == null || l.MetaType == null || !l.MetaType.IsEntity) return bo;
+                SqlExpression result = null;
+                foreach (MetaDataMember id in l.MetaType.IdentityMembers) {
+                    SqlExpression c = _sql.Binary(bo.NodeType, Access(_sql.Member(l, id.Member), l), Access(_sql.Member(r, id.Member), r));
+                    result = result == null ? c : _sql.Binary(bo.NodeType == SqlNodeType.EQ ? SqlNodeType.And : SqlNodeType.Or, result, c);
+                }
+                return result ?? bo;
             }
 
             /// <summary>SELECT [table alias ref] FROM [table] with no clause: the alias can name the table itself.</summary>
@@ -53,15 +81,19 @@ namespace System.Data.DLinq.ProviderBase {
             /// has no clause that x would change the meaning of (DISTINCT, GROUP BY, HAVING, ORDER BY).
             /// </summary>
             internal override SqlSelect VisitSelect(SqlSelect select) {
+                bool lift = _lift;
                 select.From = (SqlSource)Visit(select.From);
+                _lift = false;
                 SqlAlias a = select.From as SqlAlias;
                 SqlSelect inner = a != null ? a.Node as SqlSelect : null;
                 SqlAliasRef aref = select.Selection as SqlAliasRef;
                 bool passOn = aref != null && aref.Alias == a;
-                if (inner != null && inner.Top == null && select.Where == null && select.GroupBy.Count == 0 && select.Having == null
+                bool filterOnly = select.Where == null || (lift && passOn && inner != null && inner.GroupBy.Count == 0 && inner.Having == null);
+                if (inner != null && inner.Top == null && filterOnly && select.GroupBy.Count == 0 && select.Having == null
                     && select.OrderBy.Count == 0 && select.Row.Columns.Count == 0 && (!select.IsDistinct || inner.OrderBy.Count == 0)
                     && (passOn || (!inner.IsDistinct && inner.GroupBy.Count == 0 && inner.Having == null && inner.OrderBy.Count == 0 && inner.Row.Columns.Count == 0))) {
                     inner.Selection = VisitExpression(select.Selection);
+                    if (select.Where != null) inner.Where = _sql.AndAccumulate(inner.Where, VisitExpression(select.Where));
                     inner.Top = select.Top;
                     inner.IsDistinct |= select.IsDistinct;
                     return inner;
