@@ -171,9 +171,8 @@ namespace System.Data.DLinq.ProviderBase {
 
     /// <summary>
     /// Builds the ResultReader for a final selection (after the whole pipeline). A SqlColumnRef reads the
-    /// field at its column's index in the select's row, which is the order in which OracleFlattener added
-    /// the columns: the order of first use in the selection (constructor arguments, then member
-    /// assignments). A member of a SqlUserRow reads the field named as the member's column.
+    /// field at its column's index in the select's row (SqlColumn.Ordinal). A member of a SqlUserRow reads
+    /// the field named as the member's column.
     /// </summary>
     internal class ReaderBuilder {
         private readonly DataServices _services;
@@ -190,7 +189,7 @@ namespace System.Data.DLinq.ProviderBase {
 
         /// <summary>Returns a ResultReader&lt;elementType&gt;.</summary>
         internal ResultReader BuildReaderForType(SqlExpression selection, Type elementType) {
-            ValueReader root = Build(selection, elementType, new Dictionary<SqlColumn, int>());
+            ValueReader root = Build(selection, elementType);
             return (ResultReader)Activator.CreateInstance(typeof(ResultReader<>).MakeGenericType(elementType),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { root }, null);
         }
@@ -199,18 +198,13 @@ namespace System.Data.DLinq.ProviderBase {
             return BuildReaderForType(projection, projection.ClrType);
         }
 
-        /// <summary>A reader of e's value as type; columns get their index on first use.</summary>
-        private ValueReader Build(SqlExpression e, Type type, Dictionary<SqlColumn, int> ordinals) {
+        /// <summary>A reader of e's value as type.</summary>
+        private ValueReader Build(SqlExpression e, Type type) {
             switch (e.NodeType) {
                 case SqlNodeType.ColumnRef:
                 case SqlNodeType.Column: {
                     SqlColumn column = e as SqlColumn ?? ((SqlColumnRef)e).Column;
-                    int index;
-                    if (!ordinals.TryGetValue(column, out index)) {
-                        index = ordinals.Count;
-                        ordinals.Add(column, index);
-                    }
-                    return new FieldValue(index, null, type);
+                    return new FieldValue(column.Ordinal, null, type);
                 }
                 case SqlNodeType.Member: {
                     SqlMember m = (SqlMember)e;
@@ -220,7 +214,7 @@ namespace System.Data.DLinq.ProviderBase {
                     return new FieldValue(-1, dm != null ? dm.MappedName : m.Member.Name, type);
                 }
                 case SqlNodeType.New:
-                    return BuildNew((SqlNew)e, ordinals);
+                    return BuildNew((SqlNew)e);
                 case SqlNodeType.Literal:
                     return new ConstantValue(RowValues.ChangeType(((SqlLiteral)e).Value, type));
                 case SqlNodeType.ClientParameter:
@@ -230,16 +224,16 @@ namespace System.Data.DLinq.ProviderBase {
                 case SqlNodeType.Value:
                 case SqlNodeType.Convert:
                 case SqlNodeType.Cast:
-                    return Build(((SqlUnary)e).Operand, type, ordinals);
+                    return Build(((SqlUnary)e).Operand, type);
             }
             throw new NotSupportedException("The reader cannot read a " + e.NodeType + " of the selection.");
         }
 
-        private ValueReader BuildNew(SqlNew sn, Dictionary<SqlColumn, int> ordinals) {
+        private ValueReader BuildNew(SqlNew sn) {
             ParameterInfo[] ps = sn.Constructor != null ? sn.Constructor.GetParameters() : new ParameterInfo[0];
             ValueReader[] args = new ValueReader[sn.Args.Count];
             for (int i = 0; i < args.Length; i++) {
-                args[i] = Build(sn.Args[i], i < ps.Length ? ps[i].ParameterType : sn.Args[i].ClrType, ordinals);
+                args[i] = Build(sn.Args[i], i < ps.Length ? ps[i].ParameterType : sn.Args[i].ClrType);
             }
             MetaType entity = sn.MetaType != null && sn.MetaType.IsEntity ? sn.MetaType : null;
             MemberInfo[] members = new MemberInfo[sn.Members.Count];
@@ -247,7 +241,7 @@ namespace System.Data.DLinq.ProviderBase {
             for (int i = 0; i < members.Length; i++) {
                 members[i] = sn.Members[i].Member;
                 PropertyInfo pi = members[i] as PropertyInfo;
-                values[i] = Build(sn.Members[i].Expression, pi != null ? pi.PropertyType : ((FieldInfo)members[i]).FieldType, ordinals);
+                values[i] = Build(sn.Members[i].Expression, pi != null ? pi.PropertyType : ((FieldInfo)members[i]).FieldType);
             }
             return new NewValue(this, sn.ClrType, sn.Constructor, args, members, values, entity);
         }

@@ -98,18 +98,7 @@ namespace System.Data.DLinq.ProviderBase {
                     inner.IsDistinct |= select.IsDistinct;
                     return inner;
                 }
-                select.Where = VisitExpression(select.Where);
-                for (int i = 0; i < select.GroupBy.Count; i++) {
-                    select.GroupBy[i] = VisitExpression(select.GroupBy[i]);
-                }
-                select.Having = VisitExpression(select.Having);
-                foreach (SqlOrderExpression o in select.OrderBy) {
-                    o.Expression = VisitExpression(o.Expression);
-                }
-                select.Top = VisitExpression(select.Top);
-                select.Row = VisitRow(select.Row);
-                select.Selection = VisitExpression(select.Selection);
-                return select;
+                return VisitSelectClauses(select);
             }
 
             internal override SqlExpression VisitAliasRef(SqlAliasRef aref) {

@@ -103,6 +103,8 @@ namespace System.Data.DLinq.ProviderBase {
         internal string Name { get; set; }
         internal SqlExpression Expression { get; set; }
         internal SqlAlias Alias { get; set; }
+        /// <summary>The column's index in its select's row, set by SqlNamer.</summary>
+        internal int Ordinal { get; set; }
     }
 
     internal class SqlColumnRef : SqlExpression {

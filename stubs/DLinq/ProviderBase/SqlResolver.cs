@@ -31,17 +31,7 @@ namespace System.Data.DLinq.ProviderBase {
             internal override SqlSelect VisitSelect(SqlSelect select) {
                 select.From = (SqlSource)Visit(select.From);
                 _scope = new Scope(select, _scope);
-                select.Where = VisitExpression(select.Where);
-                for (int i = 0; i < select.GroupBy.Count; i++) {
-                    select.GroupBy[i] = VisitExpression(select.GroupBy[i]);
-                }
-                select.Having = VisitExpression(select.Having);
-                foreach (SqlOrderExpression o in select.OrderBy) {
-                    o.Expression = VisitExpression(o.Expression);
-                }
-                select.Top = VisitExpression(select.Top);
-                select.Row = VisitRow(select.Row);
-                select.Selection = VisitExpression(select.Selection);
+                VisitSelectClauses(select);
                 _scope = _scope.Outer;
                 return select;
             }
@@ -128,6 +118,7 @@ namespace System.Data.DLinq.ProviderBase {
                 base.VisitSelect(select);
                 HashSet<string> used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (SqlColumn c in select.Row.Columns) {
+                    c.Ordinal = used.Count;
                     string name = c.Name ?? InferName(c.Expression) ?? "C" + _columns++;
                     string unique = name;
                     for (int i = 1; !used.Add(unique); i++) {

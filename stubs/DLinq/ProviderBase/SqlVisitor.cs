@@ -435,6 +435,11 @@ namespace System.Data.DLinq.ProviderBase {
         /// <summary>From, Where, GroupBy, Having, OrderBy, Top, Row, then Selection.</summary>
         internal virtual SqlSelect VisitSelect(SqlSelect select) {
             select.From = (SqlSource)Visit(select.From);
+            return VisitSelectClauses(select);
+        }
+
+        /// <summary>What VisitSelect visits after From.</summary>
+        internal SqlSelect VisitSelectClauses(SqlSelect select) {
             select.Where = VisitExpression(select.Where);
             VisitList(select.GroupBy);
             select.Having = VisitExpression(select.Having);
