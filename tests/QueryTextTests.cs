@@ -87,6 +87,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ComparisonsWithNullBecomeIsNull()
+        {
+            Expression noCity = Expression.EQ(Field("City"), Expression.Constant(null));
+            Expression withCity = Expression.NE(Expression.Constant(null), Field("City"));
+            Assert.EndsWith("WHERE (A0.CITY IS NULL) OR (A0.CITY IS NOT NULL)", Sql(QueryExpression.Where(Customers, Lambda(Expression.OrElse(noCity, withCity)))));
+        }
+
+        [Fact]
         public void OrderByOverAProjectionReadsTheDerivedTablesColumns()
         {
             ParameterExpression p = Expression.Parameter(typeof(Customer), "p");

@@ -50,9 +50,16 @@ namespace System.Data.DLinq.ProviderBase {
                 return base.VisitDelete(delete);
             }
 
-            /// <summary>a = b of two entities: AND of a.Id = b.Id over the identity members (a &lt;&gt; b: OR of &lt;&gt;).</summary>
+            /// <summary>
+            /// a = null is IS NULL (a &lt;&gt; null: IS NOT NULL). a = b of two entities: AND of a.Id = b.Id over the
+            /// identity members (a &lt;&gt; b: OR of &lt;&gt;).
+            /// </summary>
             internal override SqlExpression VisitBinaryOperator(SqlBinary bo) {
                 base.VisitBinaryOperator(bo);
+                if (bo.NodeType == SqlNodeType.EQ || bo.NodeType == SqlNodeType.NE) {
+                    SqlExpression operand = IsNullLiteral(bo.Right) ? bo.Left : IsNullLiteral(bo.Left) ? bo.Right : null;
+                    if (operand != null) return _sql.Unary(bo.NodeType == SqlNodeType.EQ ? SqlNodeType.IsNull : SqlNodeType.IsNotNull, operand, bo.SourceExpression);
+                }
                 SqlNew l = bo.Left as SqlNew, r = bo.Right as SqlNew;
                 if ((bo.NodeType != SqlNodeType.EQ && bo.NodeType != SqlNodeType.NE) || l == null || r == null || l.MetaType == null || !l.MetaType.IsEntity) return bo;
                 SqlExpression result = null;
@@ -61,6 +68,11 @@ namespace System.Data.DLinq.ProviderBase {
                     result = result == null ? c : _sql.Binary(bo.NodeType == SqlNodeType.EQ ? SqlNodeType.And : SqlNodeType.Or, result, c);
                 }
                 return result ?? bo;
+            }
+
+            private static bool IsNullLiteral(SqlExpression e) {
+                SqlLiteral literal = e as SqlLiteral;
+                return literal != null && literal.Value == null;
             }
 
             /// <summary>SELECT [table alias ref] FROM [table] with no clause: the alias can name the table itself.</summary>
