@@ -50,12 +50,16 @@ namespace Tests
             Assert.Equal("Transaction does not match connection", Assert.Throws<Exception>(() => db.LocalTransaction = other.BeginTransaction()).Message);
         }
 
+        // A context opened from a string carries enlist=false, so the manager enlists the connection
+        // itself; a connection without it is enlisted by the client when the manager opens it.
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void AmbientTransactionCommitsOrRollsBack(bool localTransactionsOnly)
+        [InlineData(true, false)]
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        public void AmbientTransactionCommitsOrRollsBack(bool localTransactionsOnly, bool fromConnection)
         {
-            var db = new Sales(Sales.NewDatabase());
+            string cs = Sales.NewDatabase();
+            var db = fromConnection ? new Sales(new OracleConnection { ConnectionString = cs }) : new Sales(cs);
             db.Oracle.LocalTransactionsOnly = localTransactionsOnly;
             var log = new System.IO.StringWriter();
             db.Log = log;

@@ -84,6 +84,9 @@ namespace OracleStandIn
             }
             catch { db.Dispose(); throw; }
             _db = db;
+            // Like the client it stands in for, an opened connection joins the ambient transaction unless enlist=false.
+            bool enlist = !cs.TryGetValue("enlist", out object e) || !"false".Equals(Convert.ToString(e), StringComparison.OrdinalIgnoreCase);
+            if (enlist) Enlist(Transaction.Current);
         }
 
         internal void Close()

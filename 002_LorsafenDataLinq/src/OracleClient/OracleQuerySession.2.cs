@@ -81,7 +81,14 @@ namespace Lorsafen.Data.Linq.OracleClient
             // QueryCount counts every statement sent, non-queries included.
             this._context.QueryCount++;
 
-            return command.ExecuteNonQuery();
+            try
+            {
+                return command.ExecuteNonQuery();
+            }
+            finally
+            {
+                this._context.ConnectionManager.ReleaseConnection(this._context);
+            }
         }
 
         /// <summary>
