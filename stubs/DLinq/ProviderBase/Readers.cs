@@ -177,14 +177,10 @@ namespace System.Data.DLinq.ProviderBase {
     internal class ReaderBuilder {
         private readonly DataServices _services;
         private readonly IMaterializationEventRaiser _raiser;
-        private readonly SqlEval _eval;
-        private readonly Translator _translator;
 
         internal ReaderBuilder(DataServices services, IMaterializationEventRaiser raiser, SqlEval eval, Translator translator) {
             _services = services;
             _raiser = raiser;
-            _eval = eval;
-            _translator = translator;
         }
 
         /// <summary>Returns a ResultReader&lt;elementType&gt;.</summary>

@@ -230,11 +230,7 @@ namespace System.Data.DLinq.ProviderBase {
         }
 
         internal SqlExpression Add(params SqlExpression[] exprs) {
-            SqlExpression sum = exprs[0];
-            for (int i = 1; i < exprs.Length; i++) {
-                sum = Binary(SqlNodeType.Add, sum, exprs[i]);
-            }
-            return sum;
+            return Fold(SqlNodeType.Add, exprs);
         }
 
         internal SqlExpression Add(SqlExpression expr, int value) {
@@ -246,11 +242,7 @@ namespace System.Data.DLinq.ProviderBase {
         }
 
         internal SqlExpression Multiply(params SqlExpression[] exprs) {
-            SqlExpression product = exprs[0];
-            for (int i = 1; i < exprs.Length; i++) {
-                product = Binary(SqlNodeType.Mul, product, exprs[i]);
-            }
-            return product;
+            return Fold(SqlNodeType.Mul, exprs);
         }
 
         internal SqlExpression Multiply(SqlExpression expr, long value) {
@@ -270,9 +262,14 @@ namespace System.Data.DLinq.ProviderBase {
         }
 
         internal SqlExpression Concat(params SqlExpression[] exprs) {
+            return Fold(SqlNodeType.Concat, exprs);
+        }
+
+        /// <summary>e0 op e1 op ... op en, left to right.</summary>
+        private SqlExpression Fold(SqlNodeType op, SqlExpression[] exprs) {
             SqlExpression result = exprs[0];
             for (int i = 1; i < exprs.Length; i++) {
-                result = Binary(SqlNodeType.Concat, result, exprs[i]);
+                result = Binary(op, result, exprs[i]);
             }
             return result;
         }
