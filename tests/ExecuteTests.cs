@@ -2,10 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.DLinq.ProviderBase;
 using System.Data.OracleClient;
 using System.Expressions;
 using System.IO;
 using System.Query;
+using Lorsafen.Data.Linq.ProviderBase;
 using Xunit;
 
 namespace Tests
@@ -80,6 +82,33 @@ namespace Tests
             OrderLine only = Assert.Single(Read<OrderLine>(db.Execute(join)));
             Assert.Equal("Alice Martin", only.Name);
             Assert.Equal(1200.75m, only.Amount);
+        }
+
+        [Fact]
+        public void AJoinedRowLimitedSelectKeepsItsOwnRowNumWrapper()
+        {
+            var db = new Sales(Sales.NewDatabase());
+            Expression topTwo = QueryExpression.Take(QueryExpression.OrderByDescending(db.Orders.Expression, L(M(O, "Amount"), O)), Expression.Constant(2));
+            Expression line = Expression.New(typeof(OrderLine).GetConstructor(new[] { typeof(string), typeof(decimal) }), M(C, "Name"), M(O, "Amount"));
+            Expression join = QueryExpression.Join(db.Customers.Expression, topTwo, L(M(C, "CustomerId"), C), L(M(O, "CustomerId"), O), QueryExpression.Lambda(line, C, O));
+            List<OrderLine> lines = Read<OrderLine>(db.Execute(join));
+            Assert.Equal(new[] { "Alice Martin 1200.75", "Bob Keller 999.99" }, lines.ConvertAll(l => l.Name + " " + l.Amount).ToArray());
+        }
+
+        [Fact]
+        public void AFieldThatCannotBeReadFailsTheRead()
+        {
+            string cs = Sales.NewDatabase();
+            var db = new Sales(cs);
+            using (var conn = new OracleConnection { ConnectionString = cs })
+            {
+                conn.Open();
+                OracleCommand cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT 'n/a' AS AMOUNT";
+                var reader = new OracleCompletingRowReader(db.Oracle.ConnectionManager, new DataRowReader(cmd.ExecuteReader()));
+                Assert.True(reader.Read());
+                Assert.Throws<FormatException>(() => reader.GetFieldReader<decimal>()(0));
+            }
         }
 
         [Fact]

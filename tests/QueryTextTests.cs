@@ -70,7 +70,7 @@ namespace Tests
         public void RowNumLimitsANestedSelectInsideItsParentheses()
         {
             Expression firstThree = QueryExpression.Take(QueryExpression.OrderBy(Customers, Lambda(Field("Name"))), Expression.Constant(3));
-            Assert.Equal("SELECT COUNT(*) AS C0\nFROM  ( SELECT * FROM (\n    SELECT A1.CUSTOMER_ID AS CustomerId\n    FROM T_CUSTOMER A1\n"
+            Assert.Equal("SELECT COUNT(*) AS C0\nFROM (\n    SELECT * FROM  ( SELECT A1.CUSTOMER_ID AS CustomerId\n    FROM T_CUSTOMER A1\n"
                 + "    ORDER BY A1.NAME) WHERE ROWNUM <= 3 \n    ) A0", Sql(QueryExpression.Count(firstThree)));
         }
 
@@ -84,6 +84,26 @@ namespace Tests
             Expression query = QueryExpression.Select(where, Lambda(Expression.Call(typeof(string).GetMethod("ToUpper", Type.EmptyTypes), name)));
             Assert.Equal("SELECT UPPER ( A0.NAME )  AS C0\nFROM T_CUSTOMER A0\nWHERE (LENGTH ( A0.NAME )  > :p0) AND (A0.NAME LIKE :p1)", Sql(query));
             Assert.Equal(new object[] { 3, "A%" }, Values(query));
+        }
+
+        [Fact]
+        public void DateMembersReadTheirOracleFormatMasks()
+        {
+            Func<string, string> read = member => Sql(QueryExpression.Select(Customers, Lambda(Expression.Property(Field("Created"), typeof(DateTime).GetProperty(member)))));
+            Assert.Contains("TO_CHAR ( A0.CREATED, 'DDD' )", read("DayOfYear"));
+            Assert.Contains("TO_CHAR ( A0.CREATED, 'FF3' )", read("Millisecond"));
+            Assert.Contains("(CAST(TO_CHAR ( A0.CREATED, 'FF3' )  AS Number)) * 10000) AS INTERVAL DAY TO SECOND)", read("TimeOfDay"));
+        }
+
+        [Fact]
+        public void OperatorsAndConstructorsOfServerTypesTranslate()
+        {
+            Expression dayBefore = Expression.Call(typeof(DateTime).GetMethod("op_Subtraction", new[] { typeof(DateTime), typeof(TimeSpan) }), null,
+                Field("Created"), Expression.Constant(TimeSpan.FromDays(1)));
+            Assert.EndsWith("WHERE (A0.CREATED - :p0) > :p1", Sql(QueryExpression.Where(Customers, Lambda(Expression.GT(dayBefore, Expression.Constant(new DateTime(2023, 3, 1)))))));
+
+            Expression dashes = Expression.New(typeof(string).GetConstructor(new[] { typeof(char), typeof(int) }), Expression.Constant('-'), Expression.Constant(3));
+            Assert.StartsWith("SELECT RPAD ( :p0, :p1, :p0 )  AS C0", Sql(QueryExpression.Select(Customers, Lambda(dashes))));
         }
 
         [Fact]

@@ -45,6 +45,15 @@ namespace LinqGen
         {
             return !dataType.StartsWith("VARCHAR", StringComparison.InvariantCultureIgnoreCase) &&
                    !dataType.StartsWith("NVARCHAR", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("CHAR", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("NCHAR", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("CLOB", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("NCLOB", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("BLOB", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("BFILE", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("RAW", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("LONG", StringComparison.InvariantCultureIgnoreCase) &&
+                   !dataType.StartsWith("ROWID", StringComparison.InvariantCultureIgnoreCase) &&
                    !dataType.StartsWith("DATE", StringComparison.InvariantCultureIgnoreCase) &&
                    !dataType.StartsWith("TIME", StringComparison.InvariantCultureIgnoreCase);
         }

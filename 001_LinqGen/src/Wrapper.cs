@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace LinqGen
 {
@@ -45,10 +46,11 @@ namespace LinqGen
 
         public Type GetDotNetType(string dataType, bool isPk, bool isFk, bool hasDecimalPlaces)
         {
-            // The length or precision suffix is dropped before lookup, so "VARCHAR2(50)" becomes
-            // "VARCHAR2". The lookup is case-sensitive, and a name absent from the map throws
+            // Every length or precision in parentheses is dropped before lookup, so "VARCHAR2(50)"
+            // becomes "VARCHAR2" and "INTERVAL DAY(2) TO SECOND(6)" becomes "INTERVAL DAY TO
+            // SECOND". The lookup is case-sensitive, and a name absent from the map throws
             // KeyNotFoundException.
-            string typeName = dataType.Split(new[] { '(' })[0];
+            string typeName = Regex.Replace(dataType, @"\([^)]*\)", string.Empty);
             Type result;
 
             // NUMBER is resolved by scale instead of by the table: double when it has decimal

@@ -243,6 +243,7 @@ namespace Lorsafen.Data.Linq.OracleClient
                     _manager._transaction.Dispose();
                     _manager._transaction = null;
                 }
+                singlePhaseEnlistment.Aborted();
             }
 
             /// <summary>

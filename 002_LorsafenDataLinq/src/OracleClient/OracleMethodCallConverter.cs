@@ -48,8 +48,8 @@ namespace Lorsafen.Data.Linq.OracleClient {
                 } else if ("TimeOfDay" == mem.Name) {
                     // Rebuilds the time of day as ticks from its formatted parts. 36,000,000,000
                     // ticks per hour, 600,000,000 per minute and 10,000,000 per second, so
-                    // 14:30:15 gives 504e9 + 18e9 + 0.15e9 = 522.15e9 ticks. The 'FF' part is
-                    // scaled by 10,000, the ticks in one millisecond.
+                    // 14:30:15 gives 504e9 + 18e9 + 0.15e9 = 522.15e9 ticks. The 'FF3' part, the
+                    // milliseconds, is scaled by 10,000, the ticks in one millisecond.
                     functionCall = sql.ConvertTo(typeof(TimeSpan), sql.Add(
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
                                 , new SqlVariable(typeof(void), null, "'HH24'", sourceExpression) }, sourceExpression)), 36000000000L),
@@ -58,7 +58,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
                                 , new SqlVariable(typeof(void), null, "'SS'", sourceExpression) }, sourceExpression)), 10000000L),
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
-                                , new SqlVariable(typeof(void), null, "'FF'", sourceExpression) }, sourceExpression)), 10000L)
+                                , new SqlVariable(typeof(void), null, "'FF3'", sourceExpression) }, sourceExpression)), 10000L)
                     ));
 
                 } else if ("DayOfWeek" == mem.Name) {
@@ -191,7 +191,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                             case "op_Division":
                                 result = sql.Binary(SqlNodeType.Div, methodCall.Arguments[0], methodCall.Arguments[1]);
                                 break;
-                            case "op_Substraction":
+                            case "op_Subtraction":
                                 result = sql.Binary(SqlNodeType.Sub, methodCall.Arguments[0], methodCall.Arguments[1]);
                                 break;
                             case "op_Addition":
@@ -276,10 +276,10 @@ namespace Lorsafen.Data.Linq.OracleClient {
             Expression sourceExpression = sox.SourceExpression;
             if (IsServerType(sox.ClrType)) {
                 if (typeof(string) == sox.ClrType) {
-                    if (!(typeof(string) == sox.ClrType && 2 == sox.Args.Count && typeof(char) == sox.Args[0].ClrType && typeof(int) == sox.Args[0].ClrType)) {
+                    if (!(typeof(string) == sox.ClrType && 2 == sox.Args.Count && typeof(char) == sox.Args[0].ClrType && typeof(int) == sox.Args[1].ClrType)) {
                         throw new Exception("The used string constructor is not supported");
                     }
-                    result = sql.FunctionCall(typeof(string), "REPLICATE", new SqlExpression[] { sox.Args[0], sox.Args[1] }, sourceExpression);
+                    result = sql.FunctionCall(typeof(string), "RPAD", new SqlExpression[] { sox.Args[0], sox.Args[1], sox.Args[0] }, sourceExpression);
                 } else if (typeof(TimeSpan) == sox.ClrType || typeof(DateTime) == sox.ClrType) {
                     result = sox;
                 } else {
@@ -403,7 +403,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                     datePart = "'DD'";
                     break;
                 case "DayOfYear":
-                    datePart = "'D'";
+                    datePart = "'DDD'";
                     break;
                 case "Hour":
                     datePart = "'HH24'";
@@ -415,7 +415,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                     datePart = "'SS'";
                     break;
                 case "Millisecond":
-                    datePart = "'FF'";
+                    datePart = "'FF3'";
                     break;
                 default:
                     datePart = null;
@@ -535,7 +535,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                 if ("Divide" == operationOverload) {
                     return sql.Binary(SqlNodeType.Div, methodCall.Arguments[0], methodCall.Arguments[1]);
                 }
-                if ("Substract" == operationOverload) {
+                if ("Subtract" == operationOverload) {
                     return sql.Binary(SqlNodeType.Sub, methodCall.Arguments[0], methodCall.Arguments[1]);
                 }
                 if ("Add" == operationOverload) {

@@ -163,9 +163,9 @@ namespace Lorsafen.Data.Linq.OracleClient
                     }
                     else if ((typeof(byte[]) == type) || (typeof(Binary) == type))
                     {
-                        // Both byte[] and Binary map to Clob, even though GetClosestRuntimeType
-                        // maps Clob back to string, not byte[].
-                        op = Create(OracleType.Clob);
+                        // Both byte[] and Binary map to Blob, which GetClosestRuntimeType maps
+                        // back to byte[].
+                        op = Create(OracleType.Blob);
                     }
                     else if (typeof(char[]) == type)
                     {
@@ -175,7 +175,7 @@ namespace Lorsafen.Data.Linq.OracleClient
                     }
                     else if (typeof(TimeSpan) == type)
                     {
-                        op = Create(OracleType.TimestampWithTZ);
+                        op = Create(OracleType.IntervalDayToSecond);
                     }
                     else
                     {
@@ -259,7 +259,7 @@ namespace Lorsafen.Data.Linq.OracleClient
 
         /// <summary>
         /// Application types rank 99, above every ordinary type except the LongRaw, LongVarChar,
-        /// RowId and Timestamp family; types with no precedence entry, such as Blob or Clob, throw.
+        /// RowId and Timestamp family; types with no precedence entry, such as Cursor, throw.
         /// </summary>
         internal override int ComparePrecedenceTo(ProviderType type)
         {
@@ -313,6 +313,7 @@ namespace Lorsafen.Data.Linq.OracleClient
             switch (oracleType)
             {
                 case OracleType.Byte: type = typeof(byte); break;
+                case OracleType.SByte: type = typeof(sbyte); break;
 
                 case OracleType.Char:
                 case OracleType.Clob:
@@ -554,6 +555,7 @@ namespace Lorsafen.Data.Linq.OracleClient
                     case OracleType.Number:
                     case OracleType.Int16:
                     case OracleType.Int32:
+                    case OracleType.Blob:
                         sb.Append(_oracleType.ToString());
                         break;
                     case OracleType.Float:
@@ -578,6 +580,7 @@ namespace Lorsafen.Data.Linq.OracleClient
                     case OracleType.NChar:
                     case OracleType.NVarChar:
                     case OracleType.VarChar:
+                    case OracleType.Raw:
                         sb.Append(_oracleType);
                         // SuppressSize drops the length, e.g. VarChar instead of VarChar(4000).
                         if (0 < _size && (0 == (formatFlags & QueryFormatOptions.SuppressSize)))
@@ -588,9 +591,12 @@ namespace Lorsafen.Data.Linq.OracleClient
                         }
                         break;
 
-                    // These types produce empty text; types with no case at all, such as Raw or
-                    // Clob, also fall through to an empty string.
                     case OracleType.IntervalDayToSecond:
+                        sb.Append("INTERVAL DAY TO SECOND");
+                        break;
+
+                    // These types produce empty text; types with no case at all, such as Clob,
+                    // also fall through to an empty string.
                     case OracleType.IntervalYearToMonth:
                     case OracleType.LongRaw:
                     case OracleType.NClob:
@@ -673,6 +679,10 @@ namespace Lorsafen.Data.Linq.OracleClient
                 case OracleType.Int32: p = 13; break;
                 case OracleType.IntervalDayToSecond: p = 32; break;
                 case OracleType.IntervalYearToMonth: p = 33; break;
+                case OracleType.BFile: p = 44; break;
+                case OracleType.Blob: p = 45; break;
+                case OracleType.Clob: p = 46; break;
+                case OracleType.NClob: p = 47; break;
                 case OracleType.LongRaw: p = 48; break;
                 case OracleType.LongVarChar: p = 49; break;
                 case OracleType.NChar: p = 2; break;

@@ -88,16 +88,10 @@ namespace Lorsafen.Data.Linq.ProviderBase {
 			}
 
 			/// <summary>
-			/// Any exception from the underlying read returns default(T) instead.
+			/// Reads through the current field reader; any exception from it reaches the caller.
 			/// </summary>
 			internal T Read(int index) {
-				try {
-					return _reader(index);
-				}
-				catch(System.Exception) {
-					T t = default(T);
-					return t;
-				}
+				return _reader(index);
 			}
 			internal override void Reset(RowReader reader) {
 				_reader = reader.GetFieldReader<T>();

@@ -253,8 +253,8 @@ namespace Lorsafen.Data.Linq.ProviderBase
                             case OptionalValueNode:
                                 {
                                     System.Data.DLinq.ProviderBase.SqlOptionalValue sqlOptionalValue = (System.Data.DLinq.ProviderBase.SqlOptionalValue)sex;
-                                    Flatten(sqlOptionalValue.HasValue, "test");
-                                    Flatten(sqlOptionalValue.Value, null);
+                                    sqlOptionalValue.HasValue = Flatten(sqlOptionalValue.HasValue, "test");
+                                    sqlOptionalValue.Value = Flatten(sqlOptionalValue.Value, null);
                                     return sqlOptionalValue;
                                 }
                             case MethodCallNode:

@@ -638,6 +638,9 @@ namespace Lorsafen.Data.Linq.ProviderBase {
 			}
 			internal override SqlSelect VisitSelect(SqlSelect select) {
 				string from = null;
+				// Where this select's text starts in the builder, which may already hold the
+				// enclosing statement.
+				int start = this._builder.Length;
 				// FROM is rendered first into a separate builder so that alias names and parameter
 				// numbers are assigned in source order before the column list uses them. The text
 				// is spliced in later, after the select list.
@@ -706,17 +709,11 @@ namespace Lorsafen.Data.Linq.ProviderBase {
 				if (select.Top != null) {
 					// Limit the result set - emulate SqlServer's Select TOP functionality
 					string queryToLimit = "SELECT * FROM ";
-					// A nested select gets its wrapper parenthesis at position 0, so the result is
-					// "( SELECT * FROM inner) WHERE ROWNUM <= n" and the outer parenthesis from
-					// VisitAlias still encloses it. At top level the parenthesis goes after
+					// The wrapper goes where this select starts, and its parenthesis after
 					// "SELECT * FROM " (14 characters), giving "SELECT * FROM ( inner) WHERE
-					// ROWNUM <= n".
-					int pos = _depth > 0 ? 0 : queryToLimit.Length;
-					// Both inserts act on the whole builder, so the builder must hold only this
-					// select at this point. VisitAlias and the scalar, element, exists and
-					// multiset forms raise depth before visiting, which is what makes the nested
-					// branch apply to them.
-					this._builder.Insert(0, queryToLimit).Insert(pos, " ( ").Append(") WHERE ROWNUM <= ");
+					// ROWNUM <= n" at top level as well as inside an alias or a subquery.
+					int pos = start + queryToLimit.Length;
+					this._builder.Insert(start, queryToLimit).Insert(pos, " ( ").Append(") WHERE ROWNUM <= ");
 					// Do this last so that any parameters are correctly numbered being inserted before it.
 					this.Visit(select.Top);
 					this._builder.Append(" ");
@@ -917,7 +914,7 @@ namespace Lorsafen.Data.Linq.ProviderBase {
                     case TypeCode.Single:
                     case TypeCode.Double:
                     case TypeCode.Decimal:
-                        this._builder.Append(value);
+                        this._builder.Append(((IFormattable)value).ToString(null, System.Globalization.CultureInfo.InvariantCulture));
                         break;
                     case TypeCode.Char:
                     case TypeCode.String:
