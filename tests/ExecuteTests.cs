@@ -42,6 +42,13 @@ namespace Tests
             return list;
         }
 
+        // Customers joined with the given orders on CustomerId, as one OrderLine each.
+        private static Expression OrderLines(Sales db, Expression orders)
+        {
+            Expression line = Expression.New(typeof(OrderLine).GetConstructor(new[] { typeof(string), typeof(decimal) }), M(C, "Name"), M(O, "Amount"));
+            return QueryExpression.Join(db.Customers.Expression, orders, L(M(C, "CustomerId"), C), L(M(O, "CustomerId"), O), QueryExpression.Lambda(line, C, O));
+        }
+
         private static Expression CustomerById(Sales db, decimal id)
         {
             return QueryExpression.First(QueryExpression.Where(db.Customers.Expression, L(Expression.EQ(M(C, "CustomerId"), Expression.Constant(id)), C)));
@@ -77,9 +84,7 @@ namespace Tests
             Assert.Equal(new[] { 3 }, Read<int>(db.Execute(count)).ToArray());
 
             Expression big = QueryExpression.Where(db.Orders.Expression, L(Expression.GT(M(O, "Amount"), Expression.Constant(1000m)), O));
-            Expression line = Expression.New(typeof(OrderLine).GetConstructor(new[] { typeof(string), typeof(decimal) }), M(C, "Name"), M(O, "Amount"));
-            Expression join = QueryExpression.Join(db.Customers.Expression, big, L(M(C, "CustomerId"), C), L(M(O, "CustomerId"), O), QueryExpression.Lambda(line, C, O));
-            OrderLine only = Assert.Single(Read<OrderLine>(db.Execute(join)));
+            OrderLine only = Assert.Single(Read<OrderLine>(db.Execute(OrderLines(db, big))));
             Assert.Equal("Alice Martin", only.Name);
             Assert.Equal(1200.75m, only.Amount);
         }
@@ -89,9 +94,7 @@ namespace Tests
         {
             var db = new Sales(Sales.NewDatabase());
             Expression topTwo = QueryExpression.Take(QueryExpression.OrderByDescending(db.Orders.Expression, L(M(O, "Amount"), O)), Expression.Constant(2));
-            Expression line = Expression.New(typeof(OrderLine).GetConstructor(new[] { typeof(string), typeof(decimal) }), M(C, "Name"), M(O, "Amount"));
-            Expression join = QueryExpression.Join(db.Customers.Expression, topTwo, L(M(C, "CustomerId"), C), L(M(O, "CustomerId"), O), QueryExpression.Lambda(line, C, O));
-            List<OrderLine> lines = Read<OrderLine>(db.Execute(join));
+            List<OrderLine> lines = Read<OrderLine>(db.Execute(OrderLines(db, topTwo)));
             Assert.Equal(new[] { "Alice Martin 1200.75", "Bob Keller 999.99" }, lines.ConvertAll(l => l.Name + " " + l.Amount).ToArray());
         }
 
