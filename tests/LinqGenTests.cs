@@ -26,7 +26,7 @@ namespace Tests
             SqliteConnection.ClearAllPools();
             string bin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             string config = Path.GetFileName(Path.GetDirectoryName(bin));
-            string exe = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "001_LinqGen", "bin", config, "net10.0", "LinqGen.dll"));
+            string exe = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "LinqGen", "bin", config, "net10.0", "LinqGen.dll"));
             var start = new ProcessStartInfo("dotnet", "\"" + exe + "\"") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(start))
             {

@@ -1,5 +1,5 @@
 // Part of the stand-in for the 2006 LINQ preview and its database layer (System.Data.DLinq),
-// written from the provider's calls in 002_LorsafenDataLinq/src. The database's own nodes of
+// written from the provider's calls in Lorsafen.Data.Linq. The database's own nodes of
 // query trees: insert, update and delete commands, user SQL, client values, translated nodes.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Part of the stand-in for the 2006 LINQ preview and its database layer (System.Data.DLinq),
-// written from the provider's calls in 002_LorsafenDataLinq/src. The host's part users touch:
+// written from the provider's calls in Lorsafen.Data.Linq. The host's part users touch:
 // the data context, its tables, the provider interface and the mapping attributes.
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
 // Part of the stand-in for the 2006 LINQ preview and its database layer (System.Data.DLinq),
-// written from the provider's calls in 002_LorsafenDataLinq/src. Expression trees.
+// written from the provider's calls in Lorsafen.Data.Linq. Expression trees.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

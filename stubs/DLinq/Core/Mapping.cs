@@ -1,5 +1,5 @@
 // Part of the stand-in for the 2006 LINQ preview and its database layer (System.Data.DLinq),
-// written from the provider's calls in 002_LorsafenDataLinq/src. The mapping model, read from
+// written from the provider's calls in Lorsafen.Data.Linq. The mapping model, read from
 // the attributes of System.Data.DLinq on entity classes and on the context's methods.
 using System;
 using System.Collections.Generic;

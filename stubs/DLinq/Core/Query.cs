@@ -1,5 +1,5 @@
 // Part of the stand-in for the 2006 LINQ preview and its database layer (System.Data.DLinq),
-// written from the provider's calls in 002_LorsafenDataLinq/src. Query operators and their tree factories.
+// written from the provider's calls in Lorsafen.Data.Linq. Query operators and their tree factories.
 using System;
 using System.Collections;
 using System.Collections.Generic;

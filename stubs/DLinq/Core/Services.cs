@@ -1,5 +1,5 @@
 // Part of the stand-in for the 2006 LINQ preview and its database layer (System.Data.DLinq),
-// written from the provider's calls in 002_LorsafenDataLinq/src. Services the provider calls:
+// written from the provider's calls in Lorsafen.Data.Linq. Services the provider calls:
 // model and identity cache, type helpers, results of stored procedures, events.
 using System;
 using System.Collections;

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase, .SqlClient), written
-// from the provider's calls in 002_LorsafenDataLinq/src. The base of OracleMethodCallConverter, and SqlBuilder.
+// from the provider's calls in Lorsafen.Data.Linq. The base of OracleMethodCallConverter, and SqlBuilder.
 using System;
 using System.Expressions;
 

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. The plain passes of OracleContext.BuildQuery: they return
+// provider's calls in Lorsafen.Data.Linq. The plain passes of OracleContext.BuildQuery: they return
 // their input (SqlBinder.cs and SqlResolver.cs hold the passes that work).
 using System;
 using System.Expressions;

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Reading rows into objects, and connection use.
+// provider's calls in Lorsafen.Data.Linq. Reading rows into objects, and connection use.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Binds alias references and member access to columns.
+// provider's calls in Lorsafen.Data.Linq. Binds alias references and member access to columns.
 using System;
 using System.Data.DLinq.Provider;
 using System.Reflection;

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Structural equality of expressions.
+// provider's calls in Lorsafen.Data.Linq. Structural equality of expressions.
 using System;
 using System.Collections.Generic;
 

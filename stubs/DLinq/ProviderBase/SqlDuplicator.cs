@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Deep copies of query trees.
+// provider's calls in Lorsafen.Data.Linq. Deep copies of query trees.
 using System;
 using System.Collections.Generic;
 

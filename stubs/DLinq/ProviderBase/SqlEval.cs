@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase, .Eval), written from
-// the provider's calls in 002_LorsafenDataLinq/src. Client-side values of query parameters.
+// the provider's calls in Lorsafen.Data.Linq. Client-side values of query parameters.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

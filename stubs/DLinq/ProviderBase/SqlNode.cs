@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. The bases of the query tree.
+// provider's calls in Lorsafen.Data.Linq. The bases of the query tree.
 using System;
 using System.Expressions;
 

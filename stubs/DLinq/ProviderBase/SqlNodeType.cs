@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. The kinds of query-tree nodes and the small enums.
+// provider's calls in Lorsafen.Data.Linq. The kinds of query-tree nodes and the small enums.
 using System;
 
 namespace System.Data.DLinq.ProviderBase {

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Column references made valid, qualified and named.
+// provider's calls in Lorsafen.Data.Linq. Column references made valid, qualified and named.
 using System;
 using System.Collections.Generic;
 

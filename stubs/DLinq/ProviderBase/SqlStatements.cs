@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Selects, sources, tables, rows and commands.
+// provider's calls in Lorsafen.Data.Linq. Selects, sources, tables, rows and commands.
 using System;
 using System.Collections.Generic;
 using System.Data.DLinq.Provider;

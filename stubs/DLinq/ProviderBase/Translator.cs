@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Default queries and projections of mapped types.
+// provider's calls in Lorsafen.Data.Linq. Default queries and projections of mapped types.
 using System;
 using System.Collections.Generic;
 using System.Data.DLinq.Provider;

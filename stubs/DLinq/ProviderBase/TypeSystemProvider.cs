@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. The provider's type system and formatter bases.
+// provider's calls in Lorsafen.Data.Linq. The provider's type system and formatter bases.
 using System;
 
 namespace System.Data.DLinq.ProviderBase {

@@ -1,5 +1,5 @@
 // Part of the stand-in for DLinq's provider base (System.Data.DLinq.ProviderBase), written from the
-// provider's calls in 002_LorsafenDataLinq/src. Checks run between passes; here they only walk the tree.
+// provider's calls in Lorsafen.Data.Linq. Checks run between passes; here they only walk the tree.
 using System;
 using System.Collections.Generic;
 
