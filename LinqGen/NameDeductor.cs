@@ -9,22 +9,17 @@ namespace LinqGen
         public static bool IsDictionaryTable(string tableName)
         {
             string dictionaryPrefix = ConfigurationManager.AppSettings["DictionaryTablePrefix"];
-            bool result = tableName.StartsWith(dictionaryPrefix);
-
-            return result;
+            return tableName.StartsWith(dictionaryPrefix);
         }
 
         public static string MapColumnNameToField(string columnName)
         {
-            string result = ToPascalCase(columnName);
-            return result;
+            return ToPascalCase(columnName);
         }
 
         public static string MapTableNameToClass(string tableName)
         {
-            string result = ToPascalCase(ExtractEntityNameFromTableName(tableName));
-
-            return result;
+            return ToPascalCase(ExtractEntityNameFromTableName(tableName));
         }
 
         public static string MapTableNameToProcedureName(string tableName)
@@ -70,8 +65,7 @@ namespace LinqGen
         {
             // Drops the first five characters; names shorter than five throw
             // ArgumentOutOfRangeException.
-            string result = parameterName.Substring(5);
-            return result;
+            return parameterName.Substring(5);
         }
 
         internal static string ToPascalCase(string text)
@@ -96,8 +90,7 @@ namespace LinqGen
                     }
                 }
             }
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         internal static string ToCamelCase(string text)
@@ -116,15 +109,14 @@ namespace LinqGen
                     }
                 }
             }
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         private static void ToLowerCase(StringBuilder sb, int i)
         {
             if (i < sb.Length)
             {
-                sb.Replace(sb[i], sb[i].ToString().ToLower()[i], i, 1);
+                sb.Replace(sb[i], sb[i].ToString().ToLower()[0], i, 1);
             }
         }
 

@@ -11,8 +11,8 @@ namespace LinqGen
         [STAThread]
         static void Main()
         {
-            var templatesFolder = new BatchGenerator();
-            templatesFolder.Execute();
+            var generator = new BatchGenerator();
+            generator.Execute();
         }
     }
 }
