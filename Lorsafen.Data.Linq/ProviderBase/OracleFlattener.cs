@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Data.DLinq.Provider;
+using System.Data.DLinq.ProviderBase;
+
 namespace Lorsafen.Data.Linq.ProviderBase
 {
     internal class OracleFlattener
@@ -13,10 +17,9 @@ namespace Lorsafen.Data.Linq.ProviderBase
         /// Visit walks the whole tree and returns the possibly replaced root, so callers must use
         /// the returned node rather than the one they passed in.
         /// </summary>
-        internal System.Data.DLinq.ProviderBase.SqlNode Flatten(System.Data.DLinq.ProviderBase.SqlNode node)
+        internal SqlNode Flatten(SqlNode node)
         {
-            System.Data.DLinq.ProviderBase.SqlNode gnarf = _visitor.Visit(node);
-            return gnarf;
+            return _visitor.Visit(node);
         }
 
         /// <summary>
@@ -25,36 +28,15 @@ namespace Lorsafen.Data.Linq.ProviderBase
         /// insert, an update or a nested select. Each visit method saves and restores them, so one
         /// instance can be reused.
         /// </summary>
-        private class Visitor : System.Data.DLinq.ProviderBase.SqlVisitor
+        private class Visitor : SqlVisitor
         {
-            /// <summary>
-            /// The range tests in Flatten compare these values with &lt;= and depend on their
-            /// numeric order, so changing a value can move a node type into the wrong branch.
-            /// </summary>
-            private const System.Data.DLinq.ProviderBase.SqlNodeType AliasRefNode = (System.Data.DLinq.ProviderBase.SqlNodeType)2;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ClientArrayNode = (System.Data.DLinq.ProviderBase.SqlNodeType)13;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ClientCaseNode = (System.Data.DLinq.ProviderBase.SqlNodeType)14;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ClientQueryNode = (System.Data.DLinq.ProviderBase.SqlNodeType)15;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ClientQueryCountNode = (System.Data.DLinq.ProviderBase.SqlNodeType)16;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ParameterNode = (System.Data.DLinq.ProviderBase.SqlNodeType)17;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ColumnNode = (System.Data.DLinq.ProviderBase.SqlNodeType)20;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType ColumnRefNode = (System.Data.DLinq.ProviderBase.SqlNodeType)21;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType LinkNode = (System.Data.DLinq.ProviderBase.SqlNodeType)41;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType LiteralNode = (System.Data.DLinq.ProviderBase.SqlNodeType)43;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType GroupingNode = (System.Data.DLinq.ProviderBase.SqlNodeType)48;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType MethodCallNode = (System.Data.DLinq.ProviderBase.SqlNodeType)53;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType NewNode = (System.Data.DLinq.ProviderBase.SqlNodeType)64;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType NopNode = (System.Data.DLinq.ProviderBase.SqlNodeType)66;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType OptionalValueNode = (System.Data.DLinq.ProviderBase.SqlNodeType)68;
-            private const System.Data.DLinq.ProviderBase.SqlNodeType TypeCaseNode = (System.Data.DLinq.ProviderBase.SqlNodeType)86;
-
             private bool isInput;
             private bool isUpdate;
             /// <summary>
             /// Set only while inside VisitSelect or VisitInsert. Flatten adds to row.Columns, so it
             /// must run within one of those visits.
             /// </summary>
-            private System.Data.DLinq.ProviderBase.SqlRow row;
+            private SqlRow row;
             /// <summary>
             /// Starts true so that only the outermost select keeps its projection. VisitSelect
             /// clears it for everything nested below.
@@ -72,10 +54,10 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// Returns the first column in the row that RefersToColumn matches with col, or null
             /// when none does.
             /// </summary>
-            private System.Data.DLinq.ProviderBase.SqlColumn FindColumn(System.Collections.Generic.IEnumerable<System.Data.DLinq.ProviderBase.SqlColumn> columns, 
-                System.Data.DLinq.ProviderBase.SqlColumn col)
+            private SqlColumn FindColumn(IEnumerable<SqlColumn> columns, 
+                SqlColumn col)
             {
-                foreach (System.Data.DLinq.ProviderBase.SqlColumn column in columns)
+                foreach (SqlColumn column in columns)
                 {
                     if (RefersToColumn(column, col))
                     {
@@ -92,13 +74,13 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// structurally equal. This lets the same projected value reuse one row column instead
             /// of adding a duplicate.
             /// </summary>
-            private static System.Data.DLinq.ProviderBase.SqlColumn FindColumnWithExpression(System.Collections.Generic.IEnumerable<System.Data.DLinq.ProviderBase.SqlColumn> columns, System.Data.DLinq.ProviderBase.SqlExpression expr)
+            private static SqlColumn FindColumnWithExpression(IEnumerable<SqlColumn> columns, SqlExpression expr)
             {
-                System.Data.DLinq.ProviderBase.SqlColumnRef sqlColumnRef = expr as System.Data.DLinq.ProviderBase.SqlColumnRef;
-                foreach (System.Data.DLinq.ProviderBase.SqlColumn sqlColumn in columns)
+                SqlColumnRef sqlColumnRef = expr as SqlColumnRef;
+                foreach (SqlColumn sqlColumn in columns)
                 {
-                    System.Data.DLinq.ProviderBase.SqlColumnRef sqlColumnRef2 = sqlColumn.Expression as System.Data.DLinq.ProviderBase.SqlColumnRef;
-                    if (sqlColumnRef != null && (sqlColumnRef.Column == sqlColumn || sqlColumnRef.Equals(sqlColumnRef2)) || System.Data.DLinq.ProviderBase.SqlComparer.AreEqual(sqlColumn.Expression, expr))
+                    SqlColumnRef columnExpressionRef = sqlColumn.Expression as SqlColumnRef;
+                    if (sqlColumnRef != null && (sqlColumnRef.Column == sqlColumn || sqlColumnRef.Equals(columnExpressionRef)) || SqlComparer.AreEqual(sqlColumn.Expression, expr))
                     {
                         return sqlColumn;
                     }
@@ -108,121 +90,116 @@ namespace Lorsafen.Data.Linq.ProviderBase
             }
 
             /// <summary>
-            /// Rewrites sex so that every scalar value it projects becomes a SqlColumnRef to a
+            /// Rewrites expr so that every scalar value it projects becomes a SqlColumnRef to a
             /// column of the current row. Composite nodes (new, grouping, link, client case and the
             /// like) are kept and only their parts are replaced. A null input gives null, and name
             /// becomes the name of any column created.
             /// </summary>
-            private System.Data.DLinq.ProviderBase.SqlExpression Flatten(System.Data.DLinq.ProviderBase.SqlExpression sex, string name)
+            private SqlExpression Flatten(SqlExpression expr, string name)
             {
-                if (sex != null)
+                if (expr != null)
                 {
-                    System.Data.DLinq.ProviderBase.SqlNodeType nodeType = sex.NodeType;
-                    System.Data.DLinq.ProviderBase.SqlNodeType sqlNodeType1 = nodeType;
-                    // Any node type not caught by a case below falls through to the generic column
-                    // creation at the end.
-                    if (sqlNodeType1 <= GroupingNode)
+                    SqlNodeType nodeType = expr.NodeType;
+                    // The range tests follow the numeric order of SqlNodeType. Any node type not
+                    // caught by a case below falls through to the generic column creation at the end.
+                    if (nodeType <= SqlNodeType.Grouping)
                     {
-                        switch (sqlNodeType1)
+                        switch (nodeType)
                         {
-                            case LinkNode:
+                            case SqlNodeType.Link:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlLink sqlLink = (System.Data.DLinq.ProviderBase.SqlLink)sex;
+                                    SqlLink sqlLink = (SqlLink)expr;
                                     for (int index = 0; index < sqlLink.Expressions.Count; ++index)
                                     {
                                         sqlLink.Expressions[index] = Flatten(sqlLink.Expressions[index], null);
                                     }
                                     return sqlLink;
                                 }
-                            case GroupingNode:
+                            case SqlNodeType.Grouping:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlGrouping sqlGrouping = (System.Data.DLinq.ProviderBase.SqlGrouping)sex;
+                                    SqlGrouping sqlGrouping = (SqlGrouping)expr;
                                     // The fixed names "Key" and "GroupSequence" become the column
                                     // names for the two halves of a grouping.
                                     sqlGrouping.Key = Flatten(sqlGrouping.Key, "Key");
                                     sqlGrouping.Group = Flatten(sqlGrouping.Group, "GroupSequence");
                                     return sqlGrouping;
                                 }
-                            case ClientArrayNode:
+                            case SqlNodeType.ArrayConstructor:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlClientArray sqlClientArray = (System.Data.DLinq.ProviderBase.SqlClientArray)sex;
+                                    SqlClientArray sqlClientArray = (SqlClientArray)expr;
                                     for (int index = 0; index < sqlClientArray.Expressions.Count; ++index)
                                     {
                                         sqlClientArray.Expressions[index] = Flatten(sqlClientArray.Expressions[index], null);
                                     }
                                     return sqlClientArray;
                                 }
-                            case ClientCaseNode:
+                            case SqlNodeType.ClientCase:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlClientCase sqlClientCase = (System.Data.DLinq.ProviderBase.SqlClientCase)sex;
+                                    SqlClientCase sqlClientCase = (SqlClientCase)expr;
                                     // Both the case expression and every when value receive the
                                     // caller's name, so any columns created for them share that
                                     // name.
                                     sqlClientCase.Expression = Flatten(sqlClientCase.Expression, name);
-                                    using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlClientWhen>.Enumerator enumerator = sqlClientCase.Whens.GetEnumerator())
+                                    foreach (SqlClientWhen sqlClientWhen in sqlClientCase.Whens)
                                     {
-                                        while (enumerator.MoveNext())
-                                        {
-                                            System.Data.DLinq.ProviderBase.SqlClientWhen sqlClientWhen = enumerator.Current;
-                                            sqlClientWhen.Value = Flatten(sqlClientWhen.Value, name);
-                                        }
+                                        sqlClientWhen.Value = Flatten(sqlClientWhen.Value, name);
                                     }
                                     return sqlClientCase;
                                 }
-                            case ClientQueryNode:
-                            case ClientQueryCountNode:
+                            case SqlNodeType.ClientQuery:
+                            case SqlNodeType.ClientArray:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlClientQuery sqlClientQuery = (System.Data.DLinq.ProviderBase.SqlClientQuery)sex;
+                                    SqlClientQuery sqlClientQuery = (SqlClientQuery)expr;
                                     sqlClientQuery.Count = Flatten(sqlClientQuery.Count, name);
                                     return sqlClientQuery;
                                 }
                             // Outside an insert, a parameter stays inline as a parameter. Inside
                             // an insert it falls through and becomes a row column like any other
                             // value.
-                            case ParameterNode:
+                            case SqlNodeType.Parameter:
                                 if (!isInput)
                                 {
-                                    return sex;
+                                    return expr;
                                 }
                                 break;
-                            case ColumnNode:
+                            case SqlNodeType.Column:
                                 {
                                     // A column already in the row is reused. Otherwise this very
                                     // column object is added, so each column appears in the row at
                                     // most once and is returned as a reference.
-                                    System.Data.DLinq.ProviderBase.SqlColumn sqlColumn1 = FindColumn(row.Columns, (System.Data.DLinq.ProviderBase.SqlColumn)sex);
-                                    if (sqlColumn1 == null)
+                                    SqlColumn sqlColumn = FindColumn(row.Columns, (SqlColumn)expr);
+                                    if (sqlColumn == null)
                                     {
-                                        row.Columns.Add((System.Data.DLinq.ProviderBase.SqlColumn)sex);
-                                        sqlColumn1 = (System.Data.DLinq.ProviderBase.SqlColumn)sex;
+                                        row.Columns.Add((SqlColumn)expr);
+                                        sqlColumn = (SqlColumn)expr;
                                     }
-                                    return new System.Data.DLinq.ProviderBase.SqlColumnRef(sqlColumn1);
+                                    return new SqlColumnRef(sqlColumn);
                                 }
-                            case ColumnRefNode:
+                            case SqlNodeType.ColumnRef:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlColumnRef sqlColumnRef = (System.Data.DLinq.ProviderBase.SqlColumnRef)sex;
+                                    SqlColumnRef sqlColumnRef = (SqlColumnRef)expr;
                                     // A reference is redirected only when the row already holds a
                                     // matching column. A reference to a column outside this row
                                     // falls through and gets wrapped in a new column of this row.
-                                    System.Data.DLinq.ProviderBase.SqlColumn column = FindColumn(row.Columns, sqlColumnRef.Column);
+                                    SqlColumn column = FindColumn(row.Columns, sqlColumnRef.Column);
                                     if (column != null)
                                     {
-                                        return new System.Data.DLinq.ProviderBase.SqlColumnRef(column);
+                                        return new SqlColumnRef(column);
                                     }
                                     break;
                                 }
                             // Alias references are left as they are and never become columns.
-                            case AliasRefNode:
-                                return sex;
+                            case SqlNodeType.AliasRef:
+                                return expr;
                         }
                     }
-                    else if (sqlNodeType1 <= OptionalValueNode)
+                    else if (nodeType <= SqlNodeType.OptionalValue)
                     {
-                        switch (sqlNodeType1)
+                        switch (nodeType)
                         {
-                            case NewNode:
+                            case SqlNodeType.New:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlNew sqlNew = (System.Data.DLinq.ProviderBase.SqlNew)sex;
+                                    SqlNew sqlNew = (SqlNew)expr;
                                     for (int index = 0; index < sqlNew.Args.Count; ++index)
                                     {
                                         // Each constructor argument's column is named after the
@@ -230,36 +207,32 @@ namespace Lorsafen.Data.Linq.ProviderBase
                                         // up one to one with the constructor's parameters.
                                         sqlNew.Args[index] = Flatten(sqlNew.Args[index], sqlNew.Constructor.GetParameters()[index].Name);
                                     }
-                                    using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlMemberAssign>.Enumerator enumerator = sqlNew.Members.GetEnumerator())
+                                    foreach (SqlMemberAssign sqlMemberAssign in sqlNew.Members)
                                     {
-                                        while (enumerator.MoveNext())
+                                        string columnName = sqlMemberAssign.Member.Name;
+                                        // In an insert or update the column must carry the
+                                        // member's mapped storage name rather than the CLR
+                                        // member name.
+                                        if (isInput || isUpdate)
                                         {
-                                            System.Data.DLinq.ProviderBase.SqlMemberAssign sqlMemberAssign = enumerator.Current;
-                                            string name1 = sqlMemberAssign.Member.Name;
-                                            // In an insert or update the column must carry the
-                                            // member's mapped storage name rather than the CLR
-                                            // member name.
-                                            if (isInput || isUpdate)
-                                            {
-                                                name1 = sqlNew.MetaType.GetDataMember(sqlMemberAssign.Member).MappedName;
-                                            }
-                                            sqlMemberAssign.Expression = Flatten(sqlMemberAssign.Expression, name1);
+                                            columnName = sqlNew.MetaType.GetDataMember(sqlMemberAssign.Member).MappedName;
                                         }
+                                        sqlMemberAssign.Expression = Flatten(sqlMemberAssign.Expression, columnName);
                                     }
                                     return sqlNew;
                                 }
-                            case NopNode:
-                                return sex;
-                            case OptionalValueNode:
+                            case SqlNodeType.Nop:
+                                return expr;
+                            case SqlNodeType.OptionalValue:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlOptionalValue sqlOptionalValue = (System.Data.DLinq.ProviderBase.SqlOptionalValue)sex;
+                                    SqlOptionalValue sqlOptionalValue = (SqlOptionalValue)expr;
                                     sqlOptionalValue.HasValue = Flatten(sqlOptionalValue.HasValue, "test");
                                     sqlOptionalValue.Value = Flatten(sqlOptionalValue.Value, null);
                                     return sqlOptionalValue;
                                 }
-                            case MethodCallNode:
+                            case SqlNodeType.MethodCall:
                                 {
-                                    System.Data.DLinq.ProviderBase.SqlMethodCall sqlMethodCall = (System.Data.DLinq.ProviderBase.SqlMethodCall)sex;
+                                    SqlMethodCall sqlMethodCall = (SqlMethodCall)expr;
                                     sqlMethodCall.Object = Flatten(sqlMethodCall.Object, null);
                                     for (int index = 0; index < sqlMethodCall.Arguments.Count; ++index)
                                     {
@@ -269,34 +242,30 @@ namespace Lorsafen.Data.Linq.ProviderBase
                                 }
                         }
                     }
-                    else if (sqlNodeType1 == TypeCaseNode)
+                    else if (nodeType == SqlNodeType.TypeCase)
                     {
-                        System.Data.DLinq.ProviderBase.SqlTypeCase sqlTypeCase = (System.Data.DLinq.ProviderBase.SqlTypeCase)sex;
+                        SqlTypeCase sqlTypeCase = (SqlTypeCase)expr;
                         // The discriminator is flattened only for queries. Inside an insert or
                         // update it stays as it is, while the type bindings are always flattened.
                         if (!isInput && !isUpdate)
                         {
                             sqlTypeCase.Discriminator = Flatten(sqlTypeCase.Discriminator, name);
                         }
-                        using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlTypeCaseWhen>.Enumerator enumerator = sqlTypeCase.Whens.GetEnumerator())
+                        foreach (SqlTypeCaseWhen sqlTypeCaseWhen in sqlTypeCase.Whens)
                         {
-                            while (enumerator.MoveNext())
-                            {
-                                System.Data.DLinq.ProviderBase.SqlTypeCaseWhen sqlTypeCaseWhen = enumerator.Current;
-                                sqlTypeCaseWhen.TypeBinding = Flatten(sqlTypeCaseWhen.TypeBinding, name);
-                            }
+                            sqlTypeCaseWhen.TypeBinding = Flatten(sqlTypeCaseWhen.TypeBinding, name);
                         }
                         return sqlTypeCase;
                     }
                     // Generic case: an equal expression already in the row is reused. For example,
                     // projecting a.X + 1 twice yields one column and two references to it.
-                    System.Data.DLinq.ProviderBase.SqlColumn column1 = FindColumnWithExpression(row.Columns, sex);
-                    if (column1 == null)
+                    SqlColumn rowColumn = FindColumnWithExpression(row.Columns, expr);
+                    if (rowColumn == null)
                     {
-                        column1 = new System.Data.DLinq.ProviderBase.SqlColumn(sex.ClrType, sex.SqlType, name, sex, sex.SourceExpression);
-                        row.Columns.Add(column1);
+                        rowColumn = new SqlColumn(expr.ClrType, expr.SqlType, name, expr, expr.SourceExpression);
+                        row.Columns.Add(rowColumn);
                     }
-                    return new System.Data.DLinq.ProviderBase.SqlColumnRef(column1);
+                    return new SqlColumnRef(rowColumn);
                 }
                 return null;
             }
@@ -305,71 +274,55 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// Rewrites the group-by list in place, expanding composite keys into their member
             /// expressions. Key order is kept. If every key is a literal, the list ends up empty.
             /// </summary>
-            private void FlattenGroupBy(System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlExpression> exprs)
+            private void FlattenGroupBy(List<SqlExpression> exprs)
             {
-                System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlExpression> list = new System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlExpression>(exprs.Count);
-                using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlExpression>.Enumerator enumerator = exprs.GetEnumerator())
+                List<SqlExpression> list = new List<SqlExpression>(exprs.Count);
+                foreach (SqlExpression sqlExpression in exprs)
                 {
-                    while (enumerator.MoveNext())
-                    {
-                        System.Data.DLinq.ProviderBase.SqlExpression sqlExpression = enumerator.Current;
-                        FlattenGroupByExpression(list, sqlExpression);
-                    }
+                    FlattenGroupByExpression(list, sqlExpression);
                 }
                 exprs.Clear();
                 exprs.AddRange(list);
             }
 
-            private void FlattenGroupByExpression(System.Collections.Generic.ICollection<System.Data.DLinq.ProviderBase.SqlExpression> exprs, 
-                System.Data.DLinq.ProviderBase.SqlExpression expr)
+            private void FlattenGroupByExpression(ICollection<SqlExpression> exprs, 
+                SqlExpression expr)
             {
-                System.Data.DLinq.ProviderBase.SqlNew sqlNew = expr as System.Data.DLinq.ProviderBase.SqlNew;
+                SqlNew sqlNew = expr as SqlNew;
                 if (sqlNew != null)
                 {
-                    System.Data.DLinq.Provider.MetaType metaType = sqlNew.MetaType;
+                    MetaType metaType = sqlNew.MetaType;
                     // An entity groups by its identity members only. Any other constructed type
                     // contributes every member, recursively.
                     if (metaType.IsEntity)
                     {
-                        using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlMemberAssign>.Enumerator enumerator = sqlNew.Members.GetEnumerator())
+                        foreach (SqlMemberAssign sqlMemberAssign in sqlNew.Members)
                         {
-                            while (enumerator.MoveNext())
+                            MetaDataMember dataMember = metaType.GetDataMember(sqlMemberAssign.Member);
+                            if (dataMember.IsIdentity)
                             {
-                                System.Data.DLinq.ProviderBase.SqlMemberAssign sqlMemberAssign = enumerator.Current;
-                                System.Data.DLinq.Provider.MetaDataMember dataMember = metaType.GetDataMember(sqlMemberAssign.Member);
-                                if (dataMember.IsIdentity)
-                                {
-                                    FlattenGroupByExpression(exprs, sqlMemberAssign.Expression);
-                                }
+                                FlattenGroupByExpression(exprs, sqlMemberAssign.Expression);
                             }
                         }
                     }
                     else
                     {
-                        using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlMemberAssign>.Enumerator enumerator = sqlNew.Members.GetEnumerator())
+                        foreach (SqlMemberAssign sqlMemberAssign in sqlNew.Members)
                         {
-                            while (enumerator.MoveNext())
-                            {
-                                System.Data.DLinq.ProviderBase.SqlMemberAssign sqlMemberAssign = enumerator.Current;
-                                FlattenGroupByExpression(exprs, sqlMemberAssign.Expression);
-                            }
+                            FlattenGroupByExpression(exprs, sqlMemberAssign.Expression);
                         }
                     }
                 }
-                else if (expr.NodeType == TypeCaseNode)
+                else if (expr.NodeType == SqlNodeType.TypeCase)
                 {
-                    System.Data.DLinq.ProviderBase.SqlTypeCase sqlTypeCase = (System.Data.DLinq.ProviderBase.SqlTypeCase)expr;
+                    SqlTypeCase sqlTypeCase = (SqlTypeCase)expr;
                     FlattenGroupByExpression(exprs, sqlTypeCase.Discriminator);
-                    using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlTypeCaseWhen>.Enumerator enumerator = sqlTypeCase.Whens.GetEnumerator())
+                    foreach (SqlTypeCaseWhen sqlTypeCaseWhen in sqlTypeCase.Whens)
                     {
-                        while (enumerator.MoveNext())
-                        {
-                            System.Data.DLinq.ProviderBase.SqlTypeCaseWhen sqlTypeCaseWhen = enumerator.Current;
-                            FlattenGroupByExpression(exprs, sqlTypeCaseWhen.TypeBinding);
-                        }
+                        FlattenGroupByExpression(exprs, sqlTypeCaseWhen.TypeBinding);
                     }
                 }
-                else if (expr.NodeType != LiteralNode)
+                else if (expr.NodeType != SqlNodeType.Literal)
                 {
                     exprs.Add(expr);
                 }
@@ -380,71 +333,55 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// direction. For example, ordering descending by new { A, B } becomes A descending, B
             /// descending.
             /// </summary>
-            private void FlattenOrderBy(System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlOrderExpression> exprs)
+            private void FlattenOrderBy(List<SqlOrderExpression> exprs)
             {
-                System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlOrderExpression> list = new System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlOrderExpression>(exprs.Count);
-                using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlOrderExpression>.Enumerator enumerator = exprs.GetEnumerator())
+                List<SqlOrderExpression> list = new List<SqlOrderExpression>(exprs.Count);
+                foreach (SqlOrderExpression sqlOrderExpression in exprs)
                 {
-                    while (enumerator.MoveNext())
-                    {
-                        System.Data.DLinq.ProviderBase.SqlOrderExpression sqlOrderExpression = enumerator.Current;
-                        FlattenOrderByExpression(list, sqlOrderExpression.Expression, sqlOrderExpression.OrderType);
-                    }
+                    FlattenOrderByExpression(list, sqlOrderExpression.Expression, sqlOrderExpression.OrderType);
                 }
                 exprs.Clear();
                 exprs.AddRange(list);
             }
 
-            private void FlattenOrderByExpression(System.Collections.Generic.ICollection<System.Data.DLinq.ProviderBase.SqlOrderExpression> exprs, 
-                System.Data.DLinq.ProviderBase.SqlExpression expr, System.Data.DLinq.ProviderBase.SqlOrderType otype)
+            private void FlattenOrderByExpression(ICollection<SqlOrderExpression> exprs, 
+                SqlExpression expr, SqlOrderType otype)
             {
-                System.Data.DLinq.ProviderBase.SqlNew sqlNew = expr as System.Data.DLinq.ProviderBase.SqlNew;
+                SqlNew sqlNew = expr as SqlNew;
                 if (sqlNew != null)
                 {
-                    System.Data.DLinq.Provider.MetaType metaType = sqlNew.MetaType;
+                    MetaType metaType = sqlNew.MetaType;
                     if (metaType.IsEntity)
                     {
-                        using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlMemberAssign>.Enumerator enumerator = sqlNew.Members.GetEnumerator())
+                        foreach (SqlMemberAssign sqlMemberAssign in sqlNew.Members)
                         {
-                            while (enumerator.MoveNext())
+                            MetaDataMember dataMember = metaType.GetDataMember(sqlMemberAssign.Member);
+                            if (dataMember.IsIdentity)
                             {
-                                System.Data.DLinq.ProviderBase.SqlMemberAssign sqlMemberAssign = enumerator.Current;
-                                System.Data.DLinq.Provider.MetaDataMember dataMember = metaType.GetDataMember(sqlMemberAssign.Member);
-                                if (dataMember.IsIdentity)
-                                {
-                                    FlattenOrderByExpression(exprs, sqlMemberAssign.Expression, otype);
-                                }
+                                FlattenOrderByExpression(exprs, sqlMemberAssign.Expression, otype);
                             }
                         }
                     }
                     else
                     {
-                        using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlMemberAssign>.Enumerator enumerator = sqlNew.Members.GetEnumerator())
+                        foreach (SqlMemberAssign sqlMemberAssign in sqlNew.Members)
                         {
-                            while (enumerator.MoveNext())
-                            {
-                                System.Data.DLinq.ProviderBase.SqlMemberAssign sqlMemberAssign = enumerator.Current;
-                                FlattenOrderByExpression(exprs, sqlMemberAssign.Expression, otype);
-                            }
+                            FlattenOrderByExpression(exprs, sqlMemberAssign.Expression, otype);
                         }
                     }
                 }
-                else if (expr.NodeType == TypeCaseNode)
+                else if (expr.NodeType == SqlNodeType.TypeCase)
                 {
-                    System.Data.DLinq.ProviderBase.SqlTypeCase sqlTypeCase = (System.Data.DLinq.ProviderBase.SqlTypeCase)expr;
+                    SqlTypeCase sqlTypeCase = (SqlTypeCase)expr;
                     FlattenOrderByExpression(exprs, sqlTypeCase.Discriminator, otype);
-                    using (System.Collections.Generic.List<System.Data.DLinq.ProviderBase.SqlTypeCaseWhen>.Enumerator enumerator = sqlTypeCase.Whens.GetEnumerator())
+                    foreach (SqlTypeCaseWhen sqlTypeCaseWhen in sqlTypeCase.Whens)
                     {
-                        while (enumerator.MoveNext())
-                        {
-                            System.Data.DLinq.ProviderBase.SqlTypeCaseWhen sqlTypeCaseWhen = enumerator.Current;
-                            FlattenOrderByExpression(exprs, sqlTypeCaseWhen.TypeBinding, otype);
-                        }
+                        FlattenOrderByExpression(exprs, sqlTypeCaseWhen.TypeBinding, otype);
                     }
                 }
-                else if (expr.NodeType != LiteralNode)
+                else if (expr.NodeType != SqlNodeType.Literal)
                 {
-                    exprs.Add(new System.Data.DLinq.ProviderBase.SqlOrderExpression(otype, expr));
+                    exprs.Add(new SqlOrderExpression(otype, expr));
                 }
             }
 
@@ -452,10 +389,10 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// Columns met during the base walk are registered in the current row and replaced by
             /// references to them.
             /// </summary>
-            internal override System.Data.DLinq.ProviderBase.SqlExpression VisitColumn(System.Data.DLinq.ProviderBase.SqlColumn col)
+            internal override SqlExpression VisitColumn(SqlColumn col)
             {
                 row.Columns.Add(col);
-                return new System.Data.DLinq.ProviderBase.SqlColumnRef(col);
+                return new SqlColumnRef(col);
             }
 
             /// <summary>
@@ -463,16 +400,16 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// processed first. New columns then go into the insert's own row, and the previous row
             /// and input flag are restored afterwards.
             /// </summary>
-            internal override System.Data.DLinq.ProviderBase.SqlStatement VisitInsert(System.Data.DLinq.ProviderBase.SqlInsert sin)
+            internal override SqlStatement VisitInsert(SqlInsert sin)
             {
-                System.Data.DLinq.ProviderBase.SqlRow sqlRow = row;
-                bool flag = isInput;
+                SqlRow savedRow = row;
+                bool wasInput = isInput;
                 row = sin.Row;
                 isInput = true;
                 base.VisitInsert(sin);
                 sin.Expression = Flatten(sin.Expression, null);
-                isInput = flag;
-                row = sqlRow;
+                isInput = wasInput;
+                row = savedRow;
                 return sin;
             }
 
@@ -480,25 +417,25 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// The row and flags are saved before and restored after, because nested selects reuse
             /// the same fields.
             /// </summary>
-            internal override System.Data.DLinq.ProviderBase.SqlSelect VisitSelect(System.Data.DLinq.ProviderBase.SqlSelect select)
+            internal override SqlSelect VisitSelect(SqlSelect select)
             {
-                System.Data.DLinq.ProviderBase.SqlRow sqlRow = row;
-                bool flag1 = topLevel;
-                bool flag2 = isInput;
+                SqlRow savedRow = row;
+                bool wasTopLevel = topLevel;
+                bool wasInput = isInput;
                 row = select.Row;
                 topLevel = false;
                 isInput = false;
                 // Nested selects are visited with topLevel false, so their projections are later
                 // replaced by Nop.
                 select = base.VisitSelect(select);
-                // topLevel is restored before this select's own selection is flattened, and flag1
-                // keeps its value for the Nop test below.
-                topLevel = flag1;
+                // topLevel is restored before this select's own selection is flattened, and
+                // wasTopLevel keeps its value for the Nop test below.
+                topLevel = wasTopLevel;
                 // Flattening runs while row is still this select's row, so the projected columns
                 // land in it.
                 select.Selection = Flatten(select.Selection, null);
-                isInput = flag2;
-                row = sqlRow;
+                isInput = wasInput;
+                row = savedRow;
                 // Group-by and order-by are expanded after row is restored. They stay as
                 // expressions and add no row columns.
                 if (select.GroupBy.Count > 0)
@@ -512,9 +449,9 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 // A nested select keeps only a Nop of the same CLR and SQL type as its selection.
                 // Its values are reached through the row columns already created, and only the
                 // outermost select keeps the full projection.
-                if (!flag1)
+                if (!wasTopLevel)
                 {
-                    select.Selection = new System.Data.DLinq.ProviderBase.SqlNop(select.Selection.ClrType, select.Selection.SqlType, select.SourceExpression);
+                    select.Selection = new SqlNop(select.Selection.ClrType, select.Selection.SqlType, select.SourceExpression);
                 }
                 return select;
             }
@@ -523,12 +460,12 @@ namespace Lorsafen.Data.Linq.ProviderBase
             /// isUpdate stays set for the whole base walk, including any selects nested in the
             /// update, because VisitSelect does not reset it.
             /// </summary>
-            internal override System.Data.DLinq.ProviderBase.SqlStatement VisitUpdate(System.Data.DLinq.ProviderBase.SqlUpdate sud)
+            internal override SqlStatement VisitUpdate(SqlUpdate sud)
             {
-                bool flag = isUpdate;
+                bool wasUpdate = isUpdate;
                 isUpdate = true;
                 base.VisitUpdate(sud);
-                isUpdate = flag;
+                isUpdate = wasUpdate;
                 return sud;
             }
         }
