@@ -13,7 +13,6 @@ namespace Lorsafen.Data.Linq.ProviderBase
 {
     internal class OracleQueryConverter
     {
-        private static Dictionary<string, int> _operators;
         private readonly SqlEval _evalBuilder;
         private readonly Dictionary<SqlNode, SqlSelect> _gmap;
         private readonly Dictionary<ParameterExpression, SqlNode> _map;
@@ -287,8 +286,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
 
         private object Eval(SqlExpression expr)
         {
-            object val = this._evalBuilder.Visit(expr).Eval();
-            return val;
+            return this._evalBuilder.Visit(expr).Eval();
         }
 
         /// <summary>
@@ -315,8 +313,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
         {
             ProviderType returnProviderType = this._typeProvider.From(clrType);
 
-            SqlExpression agg = new SqlUnary(aggType, clrType, returnProviderType, exp, this._dominatingExpression);
-            return agg;
+            return new SqlUnary(aggType, clrType, returnProviderType, exp, this._dominatingExpression);
         }
 
         /// <summary>
@@ -328,11 +325,11 @@ namespace Lorsafen.Data.Linq.ProviderBase
         {
             List<SqlExpression> results = new List<SqlExpression>(mce.Parameters.Count);
             MetaParameter[] parameters = function.GetParameters().ToArray();
-            int ii = 0;
+            int index = 0;
             foreach (Expression arg in mce.Parameters)
             {
                 SqlExpression sqlarg = this.VisitExpression(arg);
-                MetaParameter param = parameters[ii++];
+                MetaParameter param = parameters[index++];
                 if (!string.IsNullOrEmpty(param.DBType))
                 {
                     SqlSimpleTypeExpression sqlSimpleParameter = sqlarg as SqlSimpleTypeExpression;
@@ -445,9 +442,9 @@ namespace Lorsafen.Data.Linq.ProviderBase
 
         private SqlNode VisitAggregate(Expression sequence, LambdaExpression lambda, SqlNodeType aggType, Type returnType)
         {
-            // Despite the name, this flag marks Count and LongCount. For these, a lambda is a
-            // filter and not the expression that is aggregated.
-            bool isAnyOrAll = aggType == SqlNodeType.Count || aggType == SqlNodeType.LongCount;
+            // For Count and LongCount, a lambda is a filter and not the expression that is
+            // aggregated.
+            bool isCount = aggType == SqlNodeType.Count || aggType == SqlNodeType.LongCount;
             var n = this.Visit(sequence);
             SqlSelect sel = this.CoerceToSequence(n);
             SqlAlias alias = new SqlAlias(sel);
@@ -464,12 +461,12 @@ namespace Lorsafen.Data.Linq.ProviderBase
             {
                 SqlExpression where = lambda != null ? this.VisitExpression(lambda.Body) : null;
                 SqlExpression filter = null;
-                if (isAnyOrAll && where != null)
+                if (isCount && where != null)
                 {
                     filter = where;
                     where = null;
                 }
-                else if (where == null && !isAnyOrAll)
+                else if (where == null && !isCount)
                 {
                     where = aref;
                 }
@@ -479,38 +476,38 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 return select; // return multiset
             }
 
-            if (!isAnyOrAll || lambda == null)
+            if (!isCount || lambda == null)
             {
                 // Inside a query, an aggregate over a grouping recorded by VisitGroupBy becomes an
                 // extra column on the GROUP BY select. This holds only when that select reads from
                 // an aliased subselect. Count with a predicate never takes this path, because its
                 // predicate has to stay a WHERE filter.
-                SqlSelect sel2 = this.FindGroupSelect(n);
-                if (sel2 != null && sel2.From is SqlAlias && ((SqlAlias)sel2.From).Node.NodeType == SqlNodeType.Select)
+                SqlSelect groupSelect = this.FindGroupSelect(n);
+                if (groupSelect != null && groupSelect.From is SqlAlias && ((SqlAlias)groupSelect.From).Node.NodeType == SqlNodeType.Select)
                 {
                     SqlExpression where = null;
                     if (lambda != null)
                     {
-                        var groupAlias = (SqlAlias)sel2.From;
-                        var aref2 = new SqlAliasRef(groupAlias);
+                        var groupAlias = (SqlAlias)groupSelect.From;
+                        var groupAliasRef = new SqlAliasRef(groupAlias);
                         // The lambda parameter is remapped to the group's source alias so that the
                         // aggregated expression refers to the grouped rows and not to the
                         // multiset.
-                        this._map[lambda.Parameters[0]] = aref2;
+                        this._map[lambda.Parameters[0]] = groupAliasRef;
                         where = this.VisitExpression(lambda.Body);
                     }
                     SqlExpression newAgg = this.GetAggregate(aggType, returnType, where);
                     SqlColumn col = new SqlColumn(newAgg.ClrType, newAgg.SqlType, null, newAgg, this._dominatingExpression);
-                    sel2.Row.Columns.Add(col);
+                    groupSelect.Row.Columns.Add(col);
                     return new SqlColumnRef(col);
                 }
             }
 
             // Otherwise the aggregate becomes a scalar subselect. Count's lambda becomes the
             // WHERE, while another aggregate's lambda becomes the value that is aggregated.
-            SqlExpression select2 = lambda != null ? this.VisitExpression(lambda.Body) : null;
-            SqlSelect subselect = new SqlSelect(this.GetAggregate(aggType, returnType, isAnyOrAll ? null : select2), alias, this._dominatingExpression);
-            subselect.Where = isAnyOrAll ? select2 : null;
+            SqlExpression lambdaBody = lambda != null ? this.VisitExpression(lambda.Body) : null;
+            SqlSelect subselect = new SqlSelect(this.GetAggregate(aggType, returnType, isCount ? null : lambdaBody), alias, this._dominatingExpression);
+            subselect.Where = isCount ? lambdaBody : null;
             return this._sql.SubSelect(SqlNodeType.ScalarSubSelect, subselect);
         }
 
@@ -537,7 +534,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             SqlExpression left = this.VisitExpression(binary.Left);
             SqlExpression right = this.VisitExpression(binary.Right);
 
-            SqlExpression sel;
+            SqlExpression power;
             SqlExpression resultExpr;
 
             switch (binary.NodeType)
@@ -580,8 +577,8 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 case ExpressionType.LShift:
                     // Shifts are done arithmetically: x << n becomes x * POWER(2, n), and x >> n
                     // becomes x / POWER(2, n). For example, 5 << 3 is 5 * 8 = 40.
-                    sel = this._sql.FunctionCall(right.ClrType, "POWER", new SqlExpression[] { this._sql.Literal(2, right.SourceExpression), right }, right.SourceExpression);
-                    resultExpr = this._sql.Multiply(left, sel);
+                    power = this._sql.FunctionCall(right.ClrType, "POWER", new SqlExpression[] { this._sql.Literal(2, right.SourceExpression), right }, right.SourceExpression);
+                    resultExpr = this._sql.Multiply(left, power);
                     break;
                 case ExpressionType.LT:
                     resultExpr = this._sql.Binary(SqlNodeType.LT, left, right);
@@ -601,8 +598,8 @@ namespace Lorsafen.Data.Linq.ProviderBase
                     resultExpr = this._sql.Binary(SqlNodeType.Or, left, right);
                     break;
                 case ExpressionType.RShift:
-                    sel = this._sql.FunctionCall(right.ClrType, "POWER", new SqlExpression[] { this._sql.Literal(2, right.SourceExpression), right }, right.SourceExpression);
-                    resultExpr = this._sql.Divide(left, sel);
+                    power = this._sql.FunctionCall(right.ClrType, "POWER", new SqlExpression[] { this._sql.Literal(2, right.SourceExpression), right }, right.SourceExpression);
+                    resultExpr = this._sql.Divide(left, power);
                     break;
                 case ExpressionType.Subtract:
                 case ExpressionType.SubtractChecked:
@@ -694,8 +691,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
 
             var pred = Expression.EQ(p, value);
             LambdaExpression predicateFunction = QueryExpression.Lambda(pred, p);
-            SqlNode result = this.VisitQuantifier(sequence, predicateFunction, true);
-            return result;
+            return this.VisitQuantifier(sequence, predicateFunction, true);
         }
 
         private SqlSelect VisitDefaultIfEmpty(Expression sequence)
@@ -892,8 +888,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             this._map[resultSelector.Parameters[0]] = outerAliasRef;
             this._map[resultSelector.Parameters[1]] = projectionSubSelect;
             var resultExpr = this.VisitExpression(resultSelector.Body);
-            var result = new SqlSelect(resultExpr, outerAlias, this._dominatingExpression);
-            return result;
+            return new SqlSelect(resultExpr, outerAlias, this._dominatingExpression);
         }
 
         [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
@@ -965,8 +960,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             SqlIncluding r = this._sql.Including(aref, this._dominatingExpression);
             VisitIncludeList(expressions, r.Includes);
 
-            SqlSelect s = new SqlSelect(r, alias, this._dominatingExpression);
-            return s;
+            return new SqlSelect(r, alias, this._dominatingExpression);
         }
 
         private SqlNode VisitInner(Expression node)
@@ -1251,8 +1245,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                         throw new InvalidOperationException(string.Format("Unhandled binding type: {0}", init.Bindings[i].BindingType));
                     }
                     SqlExpression e = this.VisitExpression(ma.Expression);
-                    SqlMemberAssign aa = new SqlMemberAssign(ma.Member, e);
-                    cba[i] = aa;
+                    cba[i] = new SqlMemberAssign(ma.Member, e);
                     iMap[i] = rt.GetDataMember(ma.Member).Ordinal;
                 }
                 // Bindings are sorted by the ordinal of their data member, so member order in the
@@ -1401,8 +1394,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
 
         private SqlNode VisitQuantifier(Expression sequence, LambdaExpression lambda, bool isAny)
         {
-            Expression source = sequence;
-            SqlSelect sel = this.VisitSequence(source);
+            SqlSelect sel = this.VisitSequence(sequence);
             SqlAlias alias = new SqlAlias(sel);
             SqlAliasRef selAliasRef = new SqlAliasRef(alias);
 
@@ -1498,8 +1490,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             var aliasRef = new SqlAliasRef(alias);
             var join = new SqlJoin(SqlJoinType.CrossApply, sourceAlias, alias, null, this._dominatingExpression);
 
-            var sqlSelect = new SqlSelect(aliasRef, join, this._dominatingExpression);
-            return sqlSelect;
+            return new SqlSelect(aliasRef, join, this._dominatingExpression);
         }
 
         private SqlSelect VisitSequence(Expression exp)
@@ -1516,255 +1507,203 @@ namespace Lorsafen.Data.Linq.ProviderBase
             {
                 throw new InvalidOperationException("VisitSequenceOperatorCall can only be called for Sequence, Querayble or DLinq.DataQueryExtensions");
             }
-            string str = mc.Method.Name;
-            if (str != null)
+            switch (mc.Method.Name)
             {
-                // The operator name table is built once and kept in a static. The check and the
-                // assignment are not locked, so concurrent first calls may each build it, and the
-                // last one stored is kept.
-                if (OracleQueryConverter._operators == null)
-                {
-                    var dictionary = new Dictionary<string, int>(36);
-                    dictionary.Add("Select", 0);
-                    dictionary.Add("SelectMany", 1);
-                    dictionary.Add("Join", 2);
-                    dictionary.Add("GroupJoin", 3);
-                    dictionary.Add("DefaultIfEmpty", 4);
-                    dictionary.Add("OfType", 5);
-                    dictionary.Add("Where", 6);
-                    dictionary.Add("First", 7);
-                    dictionary.Add("FirstOrDefault", 8);
-                    dictionary.Add("Single", 9);
-                    dictionary.Add("SingleOrDefault", 10);
-                    dictionary.Add("Distinct", 11);
-                    dictionary.Add("Concat", 12);
-                    dictionary.Add("Union", 13);
-                    dictionary.Add("Intersect", 14);
-                    dictionary.Add("Except", 15);
-                    dictionary.Add("Any", 16);
-                    dictionary.Add("All", 17);
-                    dictionary.Add("Count", 18);
-                    dictionary.Add("LongCount", 19);
-                    dictionary.Add("Sum", 20);
-                    dictionary.Add("Min", 21);
-                    dictionary.Add("Max", 22);
-                    dictionary.Add("Average", 23);
-                    dictionary.Add("GroupBy", 24);
-                    dictionary.Add("OrderBy", 25);
-                    dictionary.Add("OrderByDescending", 26);
-                    dictionary.Add("ThenBy", 27);
-                    dictionary.Add("ThenByDescending", 28);
-                    dictionary.Add("Take", 29);
-                    dictionary.Add("Skip", 30);
-                    dictionary.Add("Including", 31);
-                    dictionary.Add("Contains", 32);
-                    dictionary.Add("ToList", 33);
-                    dictionary.Add("ToSequence", 34);
-                    dictionary.Add("ToArray", 35);
-                    OracleQueryConverter._operators = dictionary;
-                }
-                int num;
-                if (OracleQueryConverter._operators.TryGetValue(str, out num))
-                {
-                    switch (num)
+                case "Select":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitSelect(mc.Parameters[0], (LambdaExpression)mc.Parameters[1]);
+                    break;
+
+                case "SelectMany":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitSelectMany(mc.Parameters[0], (LambdaExpression)mc.Parameters[1]);
+                    break;
+
+                case "Join":
+                    if (mc.Parameters.Count == 5
+                        && mc.Parameters[2] is LambdaExpression && ((LambdaExpression)mc.Parameters[2]).Parameters.Count == 1
+                        && mc.Parameters[3] is LambdaExpression && ((LambdaExpression)mc.Parameters[3]).Parameters.Count == 1
+                        && mc.Parameters[4] is LambdaExpression && ((LambdaExpression)mc.Parameters[4]).Parameters.Count == 2)
+                        return this.VisitJoin(mc.Parameters[0], mc.Parameters[1], (LambdaExpression)mc.Parameters[2], (LambdaExpression)mc.Parameters[3], (LambdaExpression)mc.Parameters[4]);
+                    break;
+
+                case "GroupJoin":
+                    if (mc.Parameters.Count == 5
+                        && mc.Parameters[2] is LambdaExpression && ((LambdaExpression)mc.Parameters[2]).Parameters.Count == 1
+                        && mc.Parameters[3] is LambdaExpression && ((LambdaExpression)mc.Parameters[3]).Parameters.Count == 1
+                        && mc.Parameters[4] is LambdaExpression && ((LambdaExpression)mc.Parameters[4]).Parameters.Count == 2)
+                        return this.VisitGroupJoin(mc.Parameters[0], mc.Parameters[1], (LambdaExpression)mc.Parameters[2], (LambdaExpression)mc.Parameters[3], (LambdaExpression)mc.Parameters[4]);
+                    break;
+
+                case "DefaultIfEmpty":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitDefaultIfEmpty(mc.Parameters[0]);
+                    break;
+
+                case "OfType":
+                    if (mc.Parameters.Count == 1)
                     {
-                        case 0:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitSelect(mc.Parameters[0], (LambdaExpression)mc.Parameters[1]);
-                            break;
-
-                        case 1:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitSelectMany(mc.Parameters[0], (LambdaExpression)mc.Parameters[1]);
-                            break;
-
-                        case 2:
-                            if (mc.Parameters.Count == 5
-                                && mc.Parameters[2] is LambdaExpression && ((LambdaExpression)mc.Parameters[2]).Parameters.Count == 1
-                                && mc.Parameters[3] is LambdaExpression && ((LambdaExpression)mc.Parameters[3]).Parameters.Count == 1
-                                && mc.Parameters[4] is LambdaExpression && ((LambdaExpression)mc.Parameters[4]).Parameters.Count == 2)
-                                return this.VisitJoin(mc.Parameters[0], mc.Parameters[1], (LambdaExpression)mc.Parameters[2], (LambdaExpression)mc.Parameters[3], (LambdaExpression)mc.Parameters[4]);
-                            break;
-
-                        case 3:
-                            if (mc.Parameters.Count == 5
-                                && mc.Parameters[2] is LambdaExpression && ((LambdaExpression)mc.Parameters[2]).Parameters.Count == 1
-                                && mc.Parameters[3] is LambdaExpression && ((LambdaExpression)mc.Parameters[3]).Parameters.Count == 1
-                                && mc.Parameters[4] is LambdaExpression && ((LambdaExpression)mc.Parameters[4]).Parameters.Count == 2)
-                                return this.VisitGroupJoin(mc.Parameters[0], mc.Parameters[1], (LambdaExpression)mc.Parameters[2], (LambdaExpression)mc.Parameters[3], (LambdaExpression)mc.Parameters[4]);
-                            break;
-
-                        case 4:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitDefaultIfEmpty(mc.Parameters[0]);
-                            break;
-
-                        case 5:
-                            if (mc.Parameters.Count == 1)
-                            {
-                                Type type = mc.Method.GetGenericArguments()[0];
-                                return this.VisitOfType(mc.Parameters[0], type);
-                            }
-                            break;
-
-                        case 6:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitWhere(mc.Parameters[0], (LambdaExpression)mc.Parameters[1]);
-                            break;
-
-                        case 7:
-                        case 8:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitFirst(mc.Parameters[0], null, true);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitFirst(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], true);
-                            break;
-
-                        case 9:
-                        case 10:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitFirst(mc.Parameters[0], null, false);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitFirst(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], false);
-                            break;
-
-                        case 11:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitDistinct(mc.Parameters[0]);
-                            break;
-
-                        case 12:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitConcat(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        case 13:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitUnion(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        case 14:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitIntersect(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        case 15:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitExcept(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        case 16:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitQuantifier(mc.Parameters[0], null, true);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitQuantifier(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], true);
-                            break;
-
-                        case 17:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitQuantifier(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], false);
-                            break;
-
-                        case 18:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Count, mc.Type);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Count, mc.Type);
-                            break;
-
-                        case 19:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.LongCount, mc.Type);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.LongCount, mc.Type);
-                            break;
-
-                        case 20:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Sum, mc.Type);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Sum, mc.Type);
-                            break;
-
-                        case 21:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Min, mc.Type);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Min, mc.Type);
-                            break;
-
-                        case 22:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Max, mc.Type);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Max, mc.Type);
-                            break;
-
-                        case 23:
-                            if (mc.Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Avg, mc.Type);
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Avg, mc.Type);
-                            break;
-
-                        case 24:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitGroupBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], null);
-                            if (mc.Parameters.Count == 3
-                                && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1
-                                && mc.Parameters[2] is LambdaExpression && ((LambdaExpression)mc.Parameters[2]).Parameters.Count == 1)
-                                return this.VisitGroupBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], (LambdaExpression)mc.Parameters[2]);
-                            break;
-
-                        case 25:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitOrderBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Ascending);
-                            break;
-
-                        case 26:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitOrderBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Descending);
-                            break;
-
-                        case 27:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitThenBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Ascending);
-                            break;
-
-                        case 28:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
-                                return this.VisitThenBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Descending);
-                            break;
-
-                        case 29:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitTake(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        case 30:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitSkip(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        case 31:
-                            if (mc.Parameters.Count == 2 && mc.Parameters[1] is NewArrayExpression)
-                                return this.VisitIncluding(mc.Parameters[0], ((NewArrayExpression)mc.Parameters[1]).Expressions);
-                            break;
-
-                        case 32:
-                            if (mc.Parameters.Count == 2)
-                                return this.VisitContains(mc.Parameters[0], mc.Parameters[1]);
-                            break;
-
-                        // ToList, ToSequence and ToArray pass their source through unchanged.
-                        case 33:
-                        case 34:
-                        case 35:
-                            if (mc.Parameters.Count == 1)
-                                return this.Visit(mc.Parameters[0]);
-                            break;
+                        Type type = mc.Method.GetGenericArguments()[0];
+                        return this.VisitOfType(mc.Parameters[0], type);
                     }
-                }
+                    break;
+
+                case "Where":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitWhere(mc.Parameters[0], (LambdaExpression)mc.Parameters[1]);
+                    break;
+
+                case "First":
+                case "FirstOrDefault":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitFirst(mc.Parameters[0], null, true);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitFirst(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], true);
+                    break;
+
+                case "Single":
+                case "SingleOrDefault":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitFirst(mc.Parameters[0], null, false);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitFirst(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], false);
+                    break;
+
+                case "Distinct":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitDistinct(mc.Parameters[0]);
+                    break;
+
+                case "Concat":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitConcat(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                case "Union":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitUnion(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                case "Intersect":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitIntersect(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                case "Except":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitExcept(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                case "Any":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitQuantifier(mc.Parameters[0], null, true);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitQuantifier(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], true);
+                    break;
+
+                case "All":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitQuantifier(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], false);
+                    break;
+
+                case "Count":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Count, mc.Type);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Count, mc.Type);
+                    break;
+
+                case "LongCount":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.LongCount, mc.Type);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.LongCount, mc.Type);
+                    break;
+
+                case "Sum":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Sum, mc.Type);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Sum, mc.Type);
+                    break;
+
+                case "Min":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Min, mc.Type);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Min, mc.Type);
+                    break;
+
+                case "Max":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Max, mc.Type);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Max, mc.Type);
+                    break;
+
+                case "Average":
+                    if (mc.Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], null, SqlNodeType.Avg, mc.Type);
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitAggregate(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlNodeType.Avg, mc.Type);
+                    break;
+
+                case "GroupBy":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitGroupBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], null);
+                    if (mc.Parameters.Count == 3
+                        && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1
+                        && mc.Parameters[2] is LambdaExpression && ((LambdaExpression)mc.Parameters[2]).Parameters.Count == 1)
+                        return this.VisitGroupBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], (LambdaExpression)mc.Parameters[2]);
+                    break;
+
+                case "OrderBy":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitOrderBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Ascending);
+                    break;
+
+                case "OrderByDescending":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitOrderBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Descending);
+                    break;
+
+                case "ThenBy":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitThenBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Ascending);
+                    break;
+
+                case "ThenByDescending":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is LambdaExpression && ((LambdaExpression)mc.Parameters[1]).Parameters.Count == 1)
+                        return this.VisitThenBy(mc.Parameters[0], (LambdaExpression)mc.Parameters[1], SqlOrderType.Descending);
+                    break;
+
+                case "Take":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitTake(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                case "Skip":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitSkip(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                case "Including":
+                    if (mc.Parameters.Count == 2 && mc.Parameters[1] is NewArrayExpression)
+                        return this.VisitIncluding(mc.Parameters[0], ((NewArrayExpression)mc.Parameters[1]).Expressions);
+                    break;
+
+                case "Contains":
+                    if (mc.Parameters.Count == 2)
+                        return this.VisitContains(mc.Parameters[0], mc.Parameters[1]);
+                    break;
+
+                // ToList, ToSequence and ToArray pass their source through unchanged.
+                case "ToList":
+                case "ToSequence":
+                case "ToArray":
+                    if (mc.Parameters.Count == 1)
+                        return this.Visit(mc.Parameters[0]);
+                    break;
             }
             // Known operators whose argument shapes do not match any case also end here.
             throw new InvalidOperationException(string.Format("The query operator '{0}' is not supported by DLinq", mc.Method.Name));
@@ -1836,14 +1775,12 @@ namespace Lorsafen.Data.Linq.ProviderBase
         {
             SqlExpression expr = this.VisitExpression(u.Operand);
 
-            SqlExpression sel = null;
-
             switch (u.NodeType)
             {
                 case ExpressionType.As:
                     return this._sql.Unary(SqlNodeType.Treat, expr, this._dominatingExpression);
                 case ExpressionType.Quote:
-                    return sel;
+                    return null;
                 case ExpressionType.Negate:
                     return this._sql.Unary(SqlNodeType.Negate, expr, this._dominatingExpression);
                 case ExpressionType.Not:
@@ -1851,7 +1788,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 case ExpressionType.BitwiseNot:
                     return this._sql.Unary(SqlNodeType.BitNot, expr, this._dominatingExpression);
                 default:
-                    return sel;
+                    return null;
             }
         }
 
@@ -1869,7 +1806,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
         {
             // Deferred loading is switched off while the update is translated, and the finally
             // block restores the previous setting even if translation throws.
-            bool yn = this._allowDeferred;
+            bool allowDeferred = this._allowDeferred;
             this._allowDeferred = false;
             try
             {
@@ -1912,7 +1849,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             }
             finally
             {
-                this._allowDeferred = yn;
+                this._allowDeferred = allowDeferred;
             }
         }
 
