@@ -101,8 +101,7 @@ namespace Lorsafen.Data.Linq.OracleClient
 
         internal static OracleProviderType Create(OracleType type)
         {
-            OracleProviderType op = new OracleProviderType(type);
-            return op;
+            return new OracleProviderType(type);
         }
 
         internal static OracleProviderType Create(OracleType type, int size)
@@ -124,20 +123,17 @@ namespace Lorsafen.Data.Linq.OracleClient
 
         internal static OracleProviderType Create(OracleType type, int precision, int scale)
         {
-            OracleProviderType op = new OracleProviderType(type, precision, scale);
-            return op;
+            return new OracleProviderType(type, precision, scale);
         }
 
         internal static OracleProviderType CreateApplicationType(int applicationTypeIndex)
         {
-            OracleProviderType op = new OracleProviderType((decimal)applicationTypeIndex);
-            return op;
+            return new OracleProviderType(applicationTypeIndex);
         }
 
         internal static OracleProviderType CreateUDT(Type type)
         {
-            OracleProviderType op = new OracleProviderType(type);
-            return op;
+            return new OracleProviderType(type);
         }
 
         /// <summary>
@@ -239,8 +235,7 @@ namespace Lorsafen.Data.Linq.OracleClient
         int IComparable.CompareTo(object obj)
         {
             OracleProviderType that = (OracleProviderType)obj;
-            int comparison = Compare(this, that);
-            return comparison;
+            return Compare(this, that);
         }
 
         #endregion
@@ -249,8 +244,7 @@ namespace Lorsafen.Data.Linq.OracleClient
 
         public int CompareTo(OracleProviderType that)
         {
-            int comparison = Compare(this, that);
-            return comparison;
+            return Compare(this, that);
         }
 
         #endregion
@@ -267,8 +261,7 @@ namespace Lorsafen.Data.Linq.OracleClient
             int r1 = IsApplicationType ? 99 : GetTypeCoercionPrecedence(this.OracleType);
             int r2 = that.IsApplicationType ? 99 : GetTypeCoercionPrecedence(that.OracleType);
 
-            int r = r1.CompareTo(r2);
-            return r;
+            return r1.CompareTo(r2);
         }
 
         /// <summary>
@@ -278,18 +271,15 @@ namespace Lorsafen.Data.Linq.OracleClient
         public override bool Equals(object obj)
         {
             OracleProviderType that = (OracleProviderType)obj;
-            bool equals = (0 == Compare(this, that));
-            return equals;
+            return (0 == Compare(this, that));
         }
         public static bool operator ==(OracleProviderType x, OracleProviderType y)
         {
-            bool op = (0 == Compare(x, y));
-            return op;
+            return (0 == Compare(x, y));
         }
         public static bool operator !=(OracleProviderType x, OracleProviderType y)
         {
-            bool op = (0 != Compare(x, y));
-            return op;
+            return (0 != Compare(x, y));
         }
 
         internal override Type GetClosestRuntimeType()
@@ -363,8 +353,7 @@ namespace Lorsafen.Data.Linq.OracleClient
             {
                 hashCode = _runtimeOnlyType.GetHashCode();
             }
-            int r = hashCode ^ OracleType.GetHashCode() ^ _size ^ _precision ^ (_scale << 8);
-            return r;
+            return hashCode ^ OracleType.GetHashCode() ^ _size ^ _precision ^ (_scale << 8);
         }
 
         /// <summary>
@@ -399,8 +388,7 @@ namespace Lorsafen.Data.Linq.OracleClient
         {
             // Compares the index as a decimal; GetValueOrDefault alone would match index 0 on a
             // missing value, which the IsApplicationType test rules out.
-            bool isAppType = ((IsApplicationType) && ((decimal)index == _applicationTypeIndex.GetValueOrDefault()) && _applicationTypeIndex.HasValue);
-            return isAppType;
+            return (IsApplicationType && (index == _applicationTypeIndex.GetValueOrDefault()) && _applicationTypeIndex.HasValue);
         }
 
         /// <summary>
@@ -421,9 +409,9 @@ namespace Lorsafen.Data.Linq.OracleClient
             }
             else
             {
-                TypeCategory by = GetCategory(this);
-                TypeCategory bx = GetCategory(that);
-                compare = (by == bx);
+                TypeCategory thisCategory = GetCategory(this);
+                TypeCategory thatCategory = GetCategory(that);
+                compare = (thisCategory == thatCategory);
             }
             return compare;
         }
@@ -527,15 +515,12 @@ namespace Lorsafen.Data.Linq.OracleClient
 
         internal override bool SupportsComparison()
         {
-            OracleType ot = this.OracleType;
-            bool r = true;
-            return r;
+            return true;
         }
 
         internal override string ToQueryString()
         {
-            string text = ToQueryString(QueryFormatOptions.None);
-            return text;
+            return ToQueryString(QueryFormatOptions.None);
         }
 
         internal override string ToQueryString(QueryFormatOptions formatFlags)
@@ -633,25 +618,13 @@ namespace Lorsafen.Data.Linq.OracleClient
             else
             {
                 r = x.OracleType.CompareTo(y.OracleType);
-                if (0 != r)
-                {
-                    r = r;
-                }
-                else
+                if (0 == r)
                 {
                     r = x._size.CompareTo(y._size);
-                    if (0 != r)
-                    {
-                        r = r;
-                    }
-                    else
+                    if (0 == r)
                     {
                         r = x._precision.CompareTo(y._precision);
-                        if (0 != r)
-                        {
-                            r = r;
-                        }
-                        else
+                        if (0 == r)
                         {
                             r = x._scale.CompareTo(y._scale);
                         }
