@@ -53,30 +53,26 @@ namespace Lorsafen.Data.Linq.OracleClient {
 
         internal IConnectionManager ConnectionManager {
             get {
-                var x = _mgr;
-                return x;
+                return _mgr;
             }
         }
 
         public int QueryCount {
             get {
-                var x = _queryCount;
-                return x;
+                return _queryCount;
             }
             set { _queryCount = value; }
         }
 
         internal DataServices Services {
             get {
-                var x = _services;
-                return x;
+                return _services;
             }
         }
 
         public bool EnableCacheLookup {
             get {
-                var x = _enableCacheLookup;
-                return x;
+                return _enableCacheLookup;
             }
             set { _enableCacheLookup = value; }
         }
@@ -96,8 +92,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
 
         internal BuildResult BuildQuery(Expression query, SqlNodeAnnotations annotations) {
             SqlNode converted = new OracleQueryConverter(_services, _eval, _typeProvider, _translator, _factory).ConvertOuter(query);
-            BuildResult result = BuildQuery(query.Type, converted, annotations);
-            return result;
+            return BuildQuery(query.Type, converted, annotations);
         }
 
         /// <summary>
@@ -313,15 +308,13 @@ namespace Lorsafen.Data.Linq.OracleClient {
 
             Type queryResultType = typeof(OracleQuerySession<>).MakeGenericType(rowType.Type);
             OracleQuerySession session = (OracleQuerySession)Activator.CreateInstance(queryResultType, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { this, r.Reader, reader }, null);
-            IEnumerator results = session.ExecuteQuery();
-            return results;
+            return session.ExecuteQuery();
         }
 
         public IDbConnection Connection {
             get {
                 CheckInitialized();
-                var x = _mgr.Connection;
-                return x;
+                return _mgr.Connection;
             }
         }
 
@@ -363,8 +356,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
             // non-public constructor. It receives every built query together with the reader for
             // the primary one.
             OracleQuerySession session = (OracleQuerySession)Activator.CreateInstance(queryResultType, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { this, query, r.Queries, r.Reader }, null);
-            IEnumerator results = session.ExecuteQuery();
-            return results;
+            return session.ExecuteQuery();
         }
 
         public int ExecuteNonQuery(Expression query) {
@@ -374,8 +366,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
             // The reader is cast to ResultReader<int>. A null reader passes the cast, since only
             // the affected row count is returned.
             OracleQuerySession<int> session = new OracleQuerySession<int>(this, query, result.Queries, (ResultReader<int>)result.Reader);
-            int numRows = session.ExecuteNonQuery();
-            return numRows;
+            return session.ExecuteNonQuery();
         }
 
         public StoredProcedureResult ExecuteStoredProcedure(MethodInfo methodInfo, params object[] parameters) {
@@ -481,9 +472,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                     string error = String.Format("'{0}' is not a valid return type for a mapped stored procedure method.", resultType.Name);
                     throw new SystemException(error);
                 }
-                Type queryResultType = finalReturnType;
-
-                result = Activator.CreateInstance(queryResultType,BindingFlags.Instance | BindingFlags.NonPublic,null,new object[] { this, command, function},null) as StoredProcedureResult;
+                result = Activator.CreateInstance(finalReturnType,BindingFlags.Instance | BindingFlags.NonPublic,null,new object[] { this, command, function},null) as StoredProcedureResult;
 
                 // Only the int-returning form runs the command here. Sequence and multiple-result
                 // objects get the command and run it themselves when they are used.
@@ -516,8 +505,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                 }
                 builder.Append(result.Queries[i].CommandText);
             }
-            string queryText = builder.ToString();
-            return queryText;
+            return builder.ToString();
         }
 
         void IDBContext.Initialize(DataServices dataServices, object connection) {
@@ -533,9 +521,9 @@ namespace Lorsafen.Data.Linq.OracleClient {
             string connectionString = connection as string;
             if (null != connectionString) {
                 System.Data.Common.DbConnectionStringBuilder builder = GetConnectionStringBuilder(connectionString);
-                OracleConnection x = new OracleConnection();
-                x.ConnectionString = builder.ConnectionString;
-                _mgr = new OracleConnectionManager(this, x, 1);
+                OracleConnection newConnection = new OracleConnection();
+                newConnection.ConnectionString = builder.ConnectionString;
+                _mgr = new OracleConnectionManager(this, newConnection, 1);
             }
             else {
                 // For a transaction, its own connection is used, and the transaction is recorded
@@ -561,8 +549,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
         public IDbTransaction LocalTransaction {
             get {
                 CheckInitialized();
-                var x = _mgr.LocalTransaction;
-                return x;
+                return _mgr.LocalTransaction;
             }
             set {
                 CheckInitialized();
@@ -573,8 +560,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
         public bool LocalTransactionsOnly {
             get {
                 CheckInitialized();
-                var x = _localTransactionsOnly;
-                return x;
+                return _localTransactionsOnly;
             }
             set {
                 CheckInitialized();
@@ -585,8 +571,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
         public TextWriter Log {
             get {
                 CheckInitialized();
-                var x = _log;
-                return x;
+                return _log;
             }
             set {
                 CheckInitialized();
@@ -607,8 +592,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
             // registers the wrapper as the connection's current user while rows are read.
             OracleCompletingRowReader completer = new OracleCompletingRowReader(this._mgr, new DataRowReader(reader));
             _mgr.UseConnection(completer);
-            IEnumerator result = this.Translate(mt, completer);
-            return result;
+            return this.Translate(mt, completer);
         }
 
         void IMaterializationEventRaiser.RaiseEntityMaterialized(MaterializationEventArgs args) {
@@ -635,13 +619,11 @@ namespace Lorsafen.Data.Linq.OracleClient {
             }
 
             IEnumerator<T> IEnumerable<T>.GetEnumerator() {
-                var x = _sequence.GetEnumerator();
-                return x;
+                return _sequence.GetEnumerator();
             }
 
             IEnumerator IEnumerable.GetEnumerator() {
-                var x = _sequence.GetEnumerator();
-                return x;
+                return _sequence.GetEnumerator();
             }
         }
     }
