@@ -19,8 +19,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
 
         internal SqlNode Multiplex(SqlNode node)
         {
-            SqlNode res = this.visitor.Visit(node);
-            return res;
+            return this.visitor.Visit(node);
         }
 
         private class Visitor : SqlVisitor
@@ -44,7 +43,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             }
             private readonly SqlBinder binder;
             private readonly OracleFactory sql;
-            private Visitor.Scope currentScope;
+            private Scope currentScope;
             /// <summary>
             /// True only while visiting the top level of a query in the set; a nested multiset or
             /// element found anywhere else becomes a SqlNop.
@@ -54,7 +53,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
             internal Visitor(SqlBinder binder, TypeSystemProvider typeProvider)
             {
                 this.binder = binder;
-                this.currentScope = new Visitor.Scope(null, null, null);
+                this.currentScope = new Scope(null, null, null);
                 this.sql = new OracleFactory(typeProvider);
             }
             private SqlExpression ConvertToClientQuery(SqlSubSelect ss)
@@ -63,7 +62,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 // Inverts the subquery so that the enclosing selects become its cross-applied
                 // source, giving a standalone query that returns every child row for every parent
                 // row.
-                SqlSelect source = this.InvertSelect(new Visitor.Scope(this.currentScope, this.currentScope.DownstreamScope, ss.Select), dup, true, ss.SourceExpression);
+                SqlSelect source = this.InvertSelect(new Scope(this.currentScope, this.currentScope.DownstreamScope, ss.Select), dup, true, ss.SourceExpression);
                 // Child rows are matched to parents on the client by position, so both the
                 // follow-up query and the current select must keep a fixed order.
                 source.OrderingType = SqlOrderingType.Always;
@@ -83,34 +82,30 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 cq.Query = ss.Select;
                 cq.QuerySet = this.querySet;
                 cq.Index = index;
-                SqlExpression result;
                 if (this.currentScope.Select != null)
                 {
                     this.currentScope.Select.OrderingType = SqlOrderingType.Always;
                 }
-                result = cq;
-                return result;
+                return cq;
             }
             /// <summary>
             /// Follows the downstream chain only while each step has a select, stopping at the last
             /// scope that has one; a scope that has no downstream scope is returned as it is.
             /// </summary>
-            private static Visitor.Scope GetFurthestDownstreamScope(Visitor.Scope scope)
+            private static Scope GetFurthestDownstreamScope(Scope scope)
             {
                 while (scope.DownstreamScope != null && scope.DownstreamScope.Select != null)
                 {
                     scope = scope.DownstreamScope;
                 }
-                Visitor.Scope result;
-                result = scope;
-                return result;
+                return scope;
             }
             /// <summary>
             /// Recursively wraps the enclosing selects around a copy of the inner select, with the
             /// innermost copy cross-applied last. Each level visited is set to fixed ordering, and
             /// shared nodes are copied only once through the same duplicator.
             /// </summary>
-            private SqlSelect InvertSelect(Visitor.Scope innerScope, SqlDuplicator dup, bool clearSelect, Expression sourceExpression)
+            private SqlSelect InvertSelect(Scope innerScope, SqlDuplicator dup, bool clearSelect, Expression sourceExpression)
             {
                 innerScope.Select.OrderingType = SqlOrderingType.Always;
                 SqlSelect sel = (SqlSelect)dup.Duplicate(innerScope.Select);
@@ -123,7 +118,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 }
                 else
                 {
-                    Visitor.Scope scope = Visitor.GetFurthestDownstreamScope(innerScope.ContainingScope);
+                    Scope scope = GetFurthestDownstreamScope(innerScope.ContainingScope);
                     if (scope.Select == null)
                     {
                         result = sel;
@@ -135,7 +130,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                         // Only the level just outside the subquery drops its own projection, since
                         // the follow-up query returns just the child rows; a plain table alias is
                         // left as it is.
-                        if (clearSelect && !Visitor.IsTableAlias(prev.From))
+                        if (clearSelect && !IsTableAlias(prev.From))
                         {
                             prev.Selection = new SqlNop(prev.Selection.ClrType, prev.Selection.SqlType, prev.SourceExpression);
                             prev.Row.Columns.Clear();
@@ -143,7 +138,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                         // A DISTINCT, TOP or GROUP BY select cannot take an extra cross apply in
                         // its FROM without its meaning changing, so it is first wrapped as a
                         // derived table.
-                        if (!Visitor.IsInvertible(prev))
+                        if (!IsInvertible(prev))
                         {
                             SqlAlias alias = new SqlAlias(prev);
                             prev = new SqlSelect(new SqlAliasRef(alias), alias, sourceExpression);
@@ -158,24 +153,20 @@ namespace Lorsafen.Data.Linq.ProviderBase
             }
             private static bool IsInvertible(SqlSelect select)
             {
-                bool result;
-                result = (!select.IsDistinct && select.Top == null && select.GroupBy.Count == 0);
-                return result;
+                return (!select.IsDistinct && select.Top == null && select.GroupBy.Count == 0);
             }
             private static bool IsTableAlias(SqlSource source)
             {
                 SqlAlias alias = source as SqlAlias;
-                bool result;
-                result = (alias != null && alias.Node is SqlTable);
-                return result;
+                return (alias != null && alias.Node is SqlTable);
             }
             internal override SqlAlias VisitAlias(SqlAlias a)
             {
                 // Selects inside an alias are sources, not top-level queries, so the flag and
                 // scope are saved here and restored once the alias has been visited.
                 bool wasTopLevel = this.isTopLevel;
-                Visitor.Scope save = this.currentScope;
-                this.currentScope = new Visitor.Scope(this.currentScope.ContainingScope, this.currentScope, null);
+                Scope save = this.currentScope;
+                this.currentScope = new Scope(this.currentScope.ContainingScope, this.currentScope, null);
                 this.isTopLevel = false;
                 SqlAlias result = base.VisitAlias(a);
                 this.currentScope = save;
@@ -232,26 +223,26 @@ namespace Lorsafen.Data.Linq.ProviderBase
             }
             internal override SqlExpression VisitExists(SqlSubSelect ss)
             {
-                Visitor.Scope save = this.currentScope;
-                this.currentScope = new Visitor.Scope(this.currentScope, this.currentScope.DownstreamScope, null);
+                Scope save = this.currentScope;
+                this.currentScope = new Scope(this.currentScope, this.currentScope.DownstreamScope, null);
                 SqlExpression result = base.VisitExists(ss);
                 this.currentScope = save;
                 return result;
             }
             internal override SqlSource VisitJoin(SqlJoin join)
             {
-                Visitor.Scope save = this.currentScope;
+                Scope save = this.currentScope;
                 // For apply joins the right side and the condition may refer to columns from the
                 // left, so each one opens a scope that contains the one before it.
                 switch (join.JoinType)
                 {
                     case SqlJoinType.CrossApply:
                     case SqlJoinType.OuterApply:
-                        this.currentScope = new Visitor.Scope(this.currentScope.ContainingScope, this.currentScope.DownstreamScope, null);
+                        this.currentScope = new Scope(this.currentScope.ContainingScope, this.currentScope.DownstreamScope, null);
                         this.Visit(join.Left);
-                        this.currentScope = new Visitor.Scope(this.currentScope, this.currentScope.DownstreamScope, null);
+                        this.currentScope = new Scope(this.currentScope, this.currentScope.DownstreamScope, null);
                         this.Visit(join.Right);
-                        this.currentScope = new Visitor.Scope(this.currentScope, this.currentScope.DownstreamScope, null);
+                        this.currentScope = new Scope(this.currentScope, this.currentScope.DownstreamScope, null);
                         this.Visit(join.Condition);
                         break;
                     default:
@@ -295,8 +286,8 @@ namespace Lorsafen.Data.Linq.ProviderBase
             }
             internal override SqlExpression VisitScalarSubSelect(SqlSubSelect ss)
             {
-                Visitor.Scope save = this.currentScope;
-                this.currentScope = new Visitor.Scope(this.currentScope, this.currentScope.DownstreamScope, null);
+                Scope save = this.currentScope;
+                this.currentScope = new Scope(this.currentScope, this.currentScope.DownstreamScope, null);
                 SqlExpression result = base.VisitScalarSubSelect(ss);
                 this.currentScope = save;
                 return result;
@@ -304,15 +295,14 @@ namespace Lorsafen.Data.Linq.ProviderBase
             internal override SqlStatement VisitCursor(SqlCursor c)
             {
                 c.Select = this.VisitSelect(c.Select);
-                SqlStatement result = c;
-                return result;
+                return c;
             }
             internal override SqlSelect VisitSelect(SqlSelect select)
             {
-                Visitor.Scope save = this.currentScope;
+                Scope save = this.currentScope;
                 // Keeps the containing and downstream links and records this select, so nested
                 // subqueries see it as their nearest enclosing select.
-                this.currentScope = new Visitor.Scope(this.currentScope.ContainingScope, this.currentScope.DownstreamScope, select);
+                this.currentScope = new Scope(this.currentScope.ContainingScope, this.currentScope.DownstreamScope, select);
                 select = base.VisitSelect(select);
                 this.currentScope = save;
                 return select;

@@ -39,10 +39,9 @@ namespace Lorsafen.Data.Linq.ProviderBase
             internal override SqlStatement VisitCursor(SqlCursor c)
             {
                 this.Visit(c.Select);
-                OracleRefCursor ors = (OracleRefCursor)c;
-                ors.Parameter = this._parameterizer.InsertRefCursor(c as OracleRefCursor);
-                SqlStatement result = c;
-                return result;
+                OracleRefCursor refCursor = (OracleRefCursor)c;
+                refCursor.Parameter = this._parameterizer.InsertRefCursor(refCursor);
+                return c;
             }
             internal override SqlStatement VisitInsert(SqlInsert sin)
             {
@@ -50,8 +49,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 this._topLevel = false;
                 base.VisitInsert(sin);
                 this._topLevel = topLevel;
-                SqlStatement result = sin;
-                return result;
+                return sin;
             }
             internal override SqlQuerySet VisitQuerySet(SqlQuerySet qs)
             {
@@ -65,7 +63,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                     this._parameterizer._parameters.Clear();
                     this._topLevel = true;
                     qs.Queries[i] = this.Visit(qs.Queries[i]);
-                    this._parameterizer._queryParameters.Add(((IEnumerable<SqlParameterInfo>)this._parameterizer._parameters.Keys).ToReadOnlyCollection<SqlParameterInfo>());
+                    this._parameterizer._queryParameters.Add(this._parameterizer._parameters.Keys.ToReadOnlyCollection<SqlParameterInfo>());
                     i++;
                 }
                 return qs;
@@ -98,8 +96,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 select.Row = (SqlRow)this.Visit(select.Row);
                 this._topLevel = topLevel;
                 select.Selection = this.VisitExpression(select.Selection);
-                SqlSelect result = select;
-                return result;
+                return select;
             }
             internal override SqlStatement VisitUpdate(SqlUpdate sup)
             {
@@ -107,8 +104,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 this._topLevel = false;
                 base.VisitUpdate(sup);
                 this._topLevel = topLevel;
-                SqlStatement result = sup;
-                return result;
+                return sup;
             }
             internal override SqlUserQuery VisitUserQuery(SqlUserQuery suq)
             {
@@ -125,8 +121,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
                 // Arguments are sent to the server and are parameterized; the projection runs on
                 // the client at the top level.
                 suq.Projection = this.VisitExpression(suq.Projection);
-                SqlUserQuery result = suq;
-                return result;
+                return suq;
             }
         }
         private readonly Dictionary<SqlParameterInfo, bool> _parameters;
@@ -142,20 +137,15 @@ namespace Lorsafen.Data.Linq.ProviderBase
         }
         internal virtual string CreateParameterName(int index)
         {
-            string result = string.Format(":p{0}", index);
-
-            return result;
+            return string.Format(":p{0}", index);
         }
         internal ReadOnlyCollection<ReadOnlyCollection<SqlParameterInfo>> GetParameters()
         {
-            ReadOnlyCollection<ReadOnlyCollection<SqlParameterInfo>> result = _queryParameters.ToReadOnlyCollection<ReadOnlyCollection<SqlParameterInfo>>();
-
-            return result;
+            return _queryParameters.ToReadOnlyCollection<ReadOnlyCollection<SqlParameterInfo>>();
         }
         private SqlParameter InsertLookup(SqlUnary unary)
         {
             SqlParameterInfo pi;
-            SqlParameter result;
             if (!_map.ContainsKey(unary))
             {
                 pi = new SqlParameterInfo();
@@ -177,13 +167,11 @@ namespace Lorsafen.Data.Linq.ProviderBase
             {
                 _parameters.Add(pi, true);
             }
-            result = pi.Parameter;
-            return result;
+            return pi.Parameter;
         }
         private SqlParameter InsertRefCursor(OracleRefCursor cursor)
         {
             SqlParameterInfo pi;
-            SqlParameter result;
             if (!_map.ContainsKey(cursor))
             {
                 pi = new SqlParameterInfo();
@@ -201,18 +189,16 @@ namespace Lorsafen.Data.Linq.ProviderBase
             {
                 _parameters.Add(pi, true);
             }
-            result = pi.Parameter;
-            return result;
+            return pi.Parameter;
         }
         internal void Parameterize(SqlNode node)
         {
             new Visitor(this).Visit(node);
             // When no query set was visited nothing was added per query, so the single statement's
             // parameters are stored as the only entry.
-            bool flag = this._queryParameters.Count == 0;
-            if (flag)
+            if (this._queryParameters.Count == 0)
             {
-                this._queryParameters.Add(((IEnumerable<SqlParameterInfo>)this._parameters.Keys).ToReadOnlyCollection<SqlParameterInfo>());
+                this._queryParameters.Add(this._parameters.Keys.ToReadOnlyCollection<SqlParameterInfo>());
             }
         }
 

@@ -26,15 +26,13 @@ namespace Lorsafen.Data.Linq.ProviderBase
         {
             get
             {
-                SqlParameter parameter = this._parameter;
-                return parameter;
+                return this._parameter;
             }
             // Null is refused so a node, once set, always keeps a parameter; the exception names
             // the property, not "value".
             set
             {
-                bool flag = null != value;
-                if (false == flag)
+                if (null == value)
                 {
                     throw new ArgumentNullException("Parameter");
                 }
@@ -46,14 +44,12 @@ namespace Lorsafen.Data.Linq.ProviderBase
         {
             get
             {
-                SqlUserQuery query = this._query;
-                return query;
+                return this._query;
             }
             // Same rule as Parameter: a null query throws and leaves the previous one in place.
             set
             {
-                bool flag = null != value;
-                if (false == flag)
+                if (null == value)
                 {
                     throw new ArgumentNullException("UserQuery");
                 }

@@ -8,7 +8,7 @@ namespace Lorsafen.Data.Linq.ProviderBase
         /// <summary>
         /// The nodeType argument is ignored; every subclass reports the same fixed base node type.
         /// </summary>
-        internal OracleStatement(OracleNodeType nodeType, Expression sourceExpression) : base((SqlNodeType) 0x5a, sourceExpression)
+        internal OracleStatement(OracleNodeType nodeType, Expression sourceExpression) : base(SqlNodeType.RefCursor, sourceExpression)
         {
         }
     }
