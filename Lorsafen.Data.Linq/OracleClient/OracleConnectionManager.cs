@@ -161,13 +161,13 @@ namespace Lorsafen.Data.Linq.OracleClient
             // receive.
             if (_maxUsers == _users.Count)
             {
-                IConnectionUser auto = _users[0];
+                IConnectionUser oldestUser = _users[0];
 
                 _users.RemoveAt(0);
 
                 bool autoClose = _autoClose;
                 _autoClose = false;
-                auto.CompleteUse();
+                oldestUser.CompleteUse();
                 _autoClose = autoClose;
             }
 

@@ -257,11 +257,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                     } else if (typeof(TimeSpan) == declType) {
                     } else if (typeof(DateTime) == declType) {
                     }
-                    if (null != result) {
-                        result = result ?? methodCall;
-                    } else {
-                        result = methodCall;
-                    }
+                    result = result ?? methodCall;
                 }
             }
             return result;
@@ -881,8 +877,7 @@ namespace Lorsafen.Data.Linq.OracleClient {
                 // A params call arrives as a single SqlClientArray argument. In that case its
                 // elements are concatenated instead of the argument list.
                 SqlClientArray array = methodCall.Arguments[0] as SqlClientArray;
-                List<SqlExpression> parameters = null;
-                parameters = array != null ? array.Expressions : methodCall.Arguments;
+                List<SqlExpression> parameters = array != null ? array.Expressions : methodCall.Arguments;
                 // Concatenating nothing gives the empty string literal.
                 if (0 == parameters.Count) {
                     result = sql.Literal("", sourceExpression);

@@ -156,7 +156,7 @@ namespace Lorsafen.Data.Linq.OracleClient
         {
             foreach (SqlParameterInfo info in parameters)
             {
-                OracleProviderType type = (OracleProviderType)((SqlExpression)info.Parameter).SqlType;
+                OracleProviderType type = (OracleProviderType)info.Parameter.SqlType;
                 OracleParameter parameter = command.CreateParameter();
                 parameter.ParameterName = info.Parameter.Name;
                 parameter.OracleType = type.OracleType;

@@ -227,10 +227,10 @@ namespace Lorsafen.Data.Linq.OracleClient
         /// </summary>
         internal void Reset()
         {
-            foreach (IDelayDisposable row in this._readers)
+            foreach (IDelayDisposable reader in this._readers)
             {
-                row.DelayDispose = false;
-                row.Dispose();
+                reader.DelayDispose = false;
+                reader.Dispose();
             }
             this._readers.Clear();
             if (null != this._reader)

@@ -241,7 +241,7 @@ namespace Lorsafen.Data.Linq.ProviderBase {
 				SqlColumn column = cref.Column;
 				SqlAlias alias = column.Alias;
 				if (alias == null)
-					this._aliases.TryGetValue(column, out alias);;
+					this._aliases.TryGetValue(column, out alias);
 				if (alias != null) {
 					if (alias.Name == null) {
 						if (!this._names.TryGetValue(alias, out expressionName)) {

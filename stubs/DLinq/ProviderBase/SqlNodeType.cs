@@ -4,8 +4,8 @@ using System;
 
 namespace System.Data.DLinq.ProviderBase {
     /// <summary>
-    /// Node kinds. The numbers matter: OracleFlattener casts 2, 13-17, 20, 21, 41, 43, 48, 53, 64, 66,
-    /// 68 and 86 to node classes, and OracleStatement reports 0x5a. The alias pairs name one kind each.
+    /// Node kinds. The numbers matter: OracleFlattener's range tests follow their order, and RefCursor,
+    /// which OracleStatement reports, is 0x5a. The alias pairs name one kind each.
     /// </summary>
     internal enum SqlNodeType {
         Add = 0, Alias = 1, AliasRef = 2, And = 3, Assign = 4, Avg = 5, BitAnd = 6, BitNot = 7, BitOr = 8, BitXor = 9,
