@@ -52,13 +52,13 @@ namespace Lorsafen.Data.Linq.OracleClient {
                     // milliseconds, is scaled by 10,000, the ticks in one millisecond.
                     functionCall = sql.ConvertTo(typeof(TimeSpan), sql.Add(
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
-                                , new SqlVariable(typeof(void), null, "'HH24'", sourceExpression) }, sourceExpression)), 36000000000L),
+                                , new SqlVariable(typeof(void), null, "'HH24'", sourceExpression) }, sourceExpression)), TimeSpan.TicksPerHour),
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
-                                , new SqlVariable(typeof(void), null, "'MI'", sourceExpression) }, sourceExpression)), 600000000L),
+                                , new SqlVariable(typeof(void), null, "'MI'", sourceExpression) }, sourceExpression)), TimeSpan.TicksPerMinute),
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
-                                , new SqlVariable(typeof(void), null, "'SS'", sourceExpression) }, sourceExpression)), 10000000L),
+                                , new SqlVariable(typeof(void), null, "'SS'", sourceExpression) }, sourceExpression)), TimeSpan.TicksPerSecond),
                         sql.Multiply(sql.ConvertToBigint(sql.FunctionCall(typeof(int), "TO_CHAR", new SqlExpression[] { from
-                                , new SqlVariable(typeof(void), null, "'FF3'", sourceExpression) }, sourceExpression)), 10000L)
+                                , new SqlVariable(typeof(void), null, "'FF3'", sourceExpression) }, sourceExpression)), TimeSpan.TicksPerMillisecond)
                     ));
 
                 } else if ("DayOfWeek" == mem.Name) {
